@@ -1,0 +1,20 @@
+namespace iDeal.Api.Common.DTO
+{
+    public class AuditLogDto
+    {
+        //get and set values for audit by its names
+        public int Id { get; set; }
+
+        public string Comment { get; set; }
+
+        public string ModuleName { get; set; } = string.Empty;
+
+        public string DTC { get; set; } = string.Empty;
+
+        public string ActionBy { get; set; } = string.Empty;
+
+        public string ActionType { get; set; } = string.Empty;
+
+        public string ActionDetails { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,9 @@
+namespace iDeal.Api.Common.DTO
+{
+    public class QuestionDto
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace iDeal.Api.Common.DTO
+{
+    public class ResetPasswordDto
+    {
+        public string LoginId { get; set; } = string.Empty;
+        public int QuestionId { get; set; }
+        public string Answer { get; set; } = string.Empty;       
+    }
+}

@@ -1,0 +1,74 @@
+using iDeal.Api.Common.DTO;
+using iDeal.Api.Common.Extensions;
+using iDeal.Api.Data.Access;
+using iDeal.Api.Data.Entity;
+using MapsterMapper;
+using Microsoft.Extensions.Configuration;
+using Serilog;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace iDeal.Api.Models;
+
+public class AuditModel
+{
+    private readonly ILogger _logger;
+
+    public AuditModel(ILogger logger)
+    {
+        _logger = logger.ForContext<AuditModel>();
+    }
+
+    public async Task<IEnumerable<AuditLogDto>> GetAllLogsAsync(IConfiguration configuration, IMapper mapper)
+    {
+        _logger.Debug("Inside GetAllLogsAsync method: ");
+        
+        var context = new DataContext<AuditLog>(_logger, configuration);
+        IEnumerable<AuditLogDto>? userMasterDtos;
+        List<AuditLog> lstMsts = await context.GetAllAsync();
+
+        userMasterDtos = mapper.Map<IEnumerable<AuditLogDto>>(lstMsts);
+
+        _logger.Debug("Exiting GetAllLogsAsync: returning {Count} AuditLogs", userMasterDtos.Count());
+
+        return userMasterDtos;
+    }
+
+    public async Task<IEnumerable<AuditLogDto>> GetLogByModule(string moduleName, IConfiguration configuration, IMapper mapper)
+    {
+        _logger.Debug("Inside GetLogByModule moduleName={ModuleName},", moduleName);
+        
+        var context = new DataContext<AuditLog>(_logger, configuration);
+        IEnumerable<AuditLogDto>? userMasterDtos;
+        List<AuditLog> lstMsts = await context.GetByAttributeAsync("ModuleName", moduleName);
+
+        userMasterDtos = mapper.Map<IEnumerable<AuditLogDto>>(lstMsts);
+
+        _logger.Debug("Exiting GetAllLogsAsync: returning {Count} AuditLogs", userMasterDtos.Count());
+
+        return userMasterDtos;
+    }
+
+    public async Task<bool> InsertAudit(IConfiguration configuration, AuditLog auditLog)
+    {
+        _logger.Debug("Inside InsertAudit method AuditLog: {@AuditLog}", auditLog);
+        
+        var context = new DataContext<AuditLog>(_logger, configuration);
+
+        _logger.Debug("Attempting to insert AuditLog for T AuditLog: {@AuditLog}", auditLog);
+        
+        bool response = await context.AppendAsync(auditLog);
+        
+        if (response)
+        {
+            _logger.Information("Successfully inserted AuditLog .");
+        }
+        else
+        {
+            _logger.Warning("Failed to insert AuditLog .");
+        }
+
+        return response;
+    }
+}

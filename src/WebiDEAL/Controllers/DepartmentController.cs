@@ -1,0 +1,56 @@
+using RalvaZa.Resources.en;
+using iDeal.Api.Common.DTO;
+using iDeal.Api.Models;
+using MapsterMapper;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Serilog;
+using System.Security.Claims;
+
+namespace WebiDEAL.Controllers
+{
+    /// <summary>
+    /// [ApiController] turns a failed model binding, such as a non-numeric id, into an automatic
+    /// 400 before the action runs.
+    /// </summary>
+    [ApiController]
+    [Route("api/[controller]")]
+    [Authorize]
+    public class DepartmentController : ControllerBase
+    {
+        private readonly IConfiguration _configuration;
+        private readonly IMapper _mapper;
+        private readonly ILogger _logger;
+        public DepartmentController(ILogger logger, IConfiguration configuration, IMapper mapper)
+        {
+            _logger = logger.ForContext<DepartmentController>();
+            _configuration = configuration;
+            _mapper = mapper;
+        }
+
+        [HttpGet("getAll")]
+        public async Task<IActionResult> GetAll()
+        {
+            _logger.Debug("Entering API: GetAll");
+            var user = HttpContext.User;
+            _logger.Debug("Retrieved ");
+            var result = await new DepartmentModel(_logger).GetAllDeptAsync(_configuration, _mapper);
+            // The @ operator destructures the result, so every returned department is written into
+            // the log at Debug level.
+            _logger.Debug("Exiting API: GetAll - Departments: {@Departments}", result);
+            return Ok(result);
+
+        }
+
+        [HttpGet("getById/{id}")]
+        public async Task<IActionResult> GetById(int id)
+        {
+            _logger.Debug("Entering API: GetById - Parameters: Id = {Id}", id);
+            var user = HttpContext.User;
+            _logger.Debug("Retrieved ");
+            var result = await new DepartmentModel(_logger).GetDeptAsync(id, _configuration, _mapper);
+            _logger.Debug("Exiting API: getById - Department: {@Department}", result);
+            return Ok(result);
+        }
+    }
+}
