@@ -1,5 +1,4 @@
 using iDeal.Api.Common.DTO;
-using iDeal.Api.Common.Extensions;
 using iDeal.Api.Data.Entity;
 using iDeal.Api.Services.Contracts;
 using System;

@@ -9,6 +9,8 @@ using Microsoft.AspNetCore.Cors.Infrastructure;
 using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.RateLimiting;
 using iDeal.Api.Models;
+using iDeal.Api.Services;
+using iDeal.Api.Services.Contracts;
 
 namespace iDeal.Api.Extenstions
 {
@@ -129,12 +131,13 @@ namespace iDeal.Api.Extenstions
         }
         public static void ConfigureServiceManager(this IServiceCollection services)
         {
+            services.AddScoped<IServiceManager, ServiceManager>();
             ConfigureMapster(services);
         }
 
         private static void ConfigureMapster(IServiceCollection services)
         {
-            var config = TypeAdapterConfig.GlobalSettings; // Use GlobalSettings for consistency
+            var config = new TypeAdapterConfig(); // One configuration per host: GlobalSettings refuses new rules once a mapping has run, so a second host in the process could not start
 
             // Scan for Mapster configurations
             config.Scan(typeof(MappingProfileModel).Assembly); // Ensure you're scanning the assembly where the MappingProfileModel is defined

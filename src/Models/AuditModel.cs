@@ -1,5 +1,4 @@
 using iDeal.Api.Common.DTO;
-using iDeal.Api.Common.Extensions;
 using iDeal.Api.Data.Access;
 using iDeal.Api.Data.Entity;
 using MapsterMapper;

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.AspNetCore.Http;
 using iDeal.Api.Data.Entity;
-using iDeal.Api.Common.Extensions;
 using System.Runtime.CompilerServices;
 using System.IO;
 

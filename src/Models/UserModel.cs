@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using CommonClass;
 using iDeal.Api.Common;
 using iDeal.Api.Common.DTO;
 using iDeal.Api.Common.Enums;
@@ -559,8 +558,8 @@ namespace iDeal.Api.Models
 
             _logger.Debug("Generating a random password for LoginId: {LoginId}", resetDto.LoginId);
             var randomPassword = CreateRandomPassword(8);
-            var cs = new ClsRSAOperations(configuration);
-            var decryptedMixKey = cs.RsaDecrypt(mixKey);
+            var cs = new RsaEncryption(_logger, configuration);
+            var decryptedMixKey = System.Text.Encoding.UTF8.GetString(cs.Decrypt(Convert.FromBase64String(mixKey)));
             var encryptedPassword = MixEncryptDecrypt.EncryptAes(randomPassword, decryptedMixKey, configuration, _logger);
             if (randomPassword == user.Password ||
                 randomPassword == user.SecondPassword ||

@@ -10,7 +10,7 @@ public class ServiceManager : IServiceManager
 
     public ServiceManager(ILogger logger, IConfiguration configuration)
     {
-
+        _userService = new Lazy<IUserService>(() => new UserService(logger, configuration));
     }
 
     public IUserService UserService => _userService.Value;

@@ -18,6 +18,16 @@ namespace iDeal.Api.Common.Utils
         private static readonly string passPhrase = "YOUR-AES-PASSPHRASE-PLACEHOLDER!";
 
         /// <summary>  
+        /// This method is used to Encrypt the string with the class's own passphrase
+        /// </summary>  
+        public static string Encrypt(string text) => Encrypt(text, passPhrase);
+
+        /// <summary>  
+        /// This method is used to Decrypt the string with the class's own passphrase
+        /// </summary>  
+        public static string Decrypt(string encryptedText) => Decrypt(encryptedText, passPhrase);
+
+        /// <summary>  
         /// This method is used to Encrypt the string
         /// </summary>  
         public static string Encrypt(string text, string passphrase)

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using Microsoft.Extensions.Configuration;
 
 namespace iDeal.Api.Common.Utils
@@ -21,8 +22,8 @@ namespace iDeal.Api.Common.Utils
             }
 
             string encryptedKey = data[1];
-            string aesKey = new CommonClass.ClsRSAOperations(config).RsaDecrypt(encryptedKey); //Decrypt key rsa
-            string decrypted = new CommonClass.ClsAesEncryptDecrypt().Decrypt(data[0], aesKey); //Decrypt text by aes decrypted key
+            string aesKey = Encoding.UTF8.GetString(new RsaEncryption(Serilog.Log.Logger, config).Decrypt(Convert.FromBase64String(encryptedKey))); //Decrypt key rsa
+            string decrypted = AesEncryption.Decrypt(data[0], aesKey); //Decrypt text by aes decrypted key
             return decrypted;
         }
     }

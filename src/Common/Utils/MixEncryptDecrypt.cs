@@ -3,7 +3,6 @@ using System.Text;
 using iDeal.Api.Common.Exceptions;
 using Serilog;
 using Microsoft.Extensions.Configuration;
-using CommonClass;
 
 namespace iDeal.Api.Common.Utils
 {
@@ -56,7 +55,7 @@ namespace iDeal.Api.Common.Utils
         {
 
             //Encrypting text with AES technique            
-            string signature = new CommonClass.ClsAesEncryptDecrypt().Encrypt(textToEncrypt, passPhrase);
+            string signature = AesEncryption.Encrypt(textToEncrypt, passPhrase);
             
             return signature;
         }

@@ -3,7 +3,6 @@ using iDeal.Api.Data.Access;
 using iDeal.Api.Data.Entity;
 using iDeal.Api.Services;
 using iDeal.Api.Services.Contracts;
-using CommonClass;
 using System.Reflection;
 
 namespace iDeal.Api.Common.Utils
@@ -102,10 +101,9 @@ namespace iDeal.Api.Common.Utils
 
         public async Task<bool> UpdatePasswordLog(string decryptedPassword, string decryptedNewPassword, string loginId, User user)
         {
-            ClsAesEncryptDecrypt _cls = new ClsAesEncryptDecrypt();
 
-            var encryptedpassword = _cls.Encrypt(decryptedPassword);
-            var encryptednewpassword = _cls.Encrypt(decryptedNewPassword);
+            var encryptedpassword = AesEncryption.Encrypt(decryptedPassword);
+            var encryptednewpassword = AesEncryption.Encrypt(decryptedNewPassword);
 
             var actionDetails = new ActionDetail("Password", encryptedpassword, encryptednewpassword);
             var actionDetailsString = actionDetails.ToString();
@@ -127,10 +125,9 @@ namespace iDeal.Api.Common.Utils
 
         public async Task<bool> ForgotPasswordLog(string decryptedNewPassword, string loginId, User oldUser)
         {
-            ClsAesEncryptDecrypt _cls = new ClsAesEncryptDecrypt();
 
-            var encryptedpassword = _cls.Encrypt(oldUser.Password);
-            var encryptednewpassword = _cls.Encrypt(decryptedNewPassword);
+            var encryptedpassword = AesEncryption.Encrypt(oldUser.Password);
+            var encryptednewpassword = AesEncryption.Encrypt(decryptedNewPassword);
 
 
             var actionDetails = new ActionDetail("Password", encryptedpassword, encryptednewpassword);
@@ -153,10 +150,9 @@ namespace iDeal.Api.Common.Utils
 
         public async Task<bool> UpdatePasswordNewLog(UpdatePasswordDto updatePasswordDto, string loginId, User user)
         {
-            ClsAesEncryptDecrypt _cls = new ClsAesEncryptDecrypt();
 
-            var encryptedpassword = _cls.Encrypt(updatePasswordDto.Password);
-            var encryptednewpassword = _cls.Encrypt(updatePasswordDto.NewPassword);
+            var encryptedpassword = AesEncryption.Encrypt(updatePasswordDto.Password);
+            var encryptednewpassword = AesEncryption.Encrypt(updatePasswordDto.NewPassword);
 
 
             var actionDetails = new ActionDetail("Password", encryptedpassword, encryptednewpassword);
@@ -197,10 +193,9 @@ namespace iDeal.Api.Common.Utils
 
         public async Task<bool> ResetPasswordLog(string AdminloginId, string loginId, string randomPassword, User oldUser)
         {
-            ClsAesEncryptDecrypt _cls = new ClsAesEncryptDecrypt();
 
-            var encryptedpassword = _cls.Encrypt(oldUser.Password);
-            var encryptedRandomPassword = _cls.Encrypt(randomPassword);
+            var encryptedpassword = AesEncryption.Encrypt(oldUser.Password);
+            var encryptedRandomPassword = AesEncryption.Encrypt(randomPassword);
 
             var actionDetailsa = new ActionDetail("Password", encryptedpassword, encryptedRandomPassword);
             var actionDetailsString = actionDetailsa.ToString();
@@ -255,9 +250,8 @@ namespace iDeal.Api.Common.Utils
                     if (IsPasswordProperty(prop))
                     {
                         // Password changes are recorded encrypted, as in the password logs
-                        ClsAesEncryptDecrypt _cls = new ClsAesEncryptDecrypt();
-                        oldValue = oldValue == null ? null : _cls.Encrypt(oldValue);
-                        newValue = newValue == null ? null : _cls.Encrypt(newValue);
+                        oldValue = oldValue == null ? null : AesEncryption.Encrypt(oldValue);
+                        newValue = newValue == null ? null : AesEncryption.Encrypt(newValue);
                     }
 
                     details.Add($"{prop.Name}|{oldValue ?? "null"}|{newValue ?? "null"}");

@@ -1,0 +1,75 @@
+using iDeal.Api.Common.Exceptions;
+using iDeal.Api.Common.Utils;
+using iDeal.Api.Data.Access;
+using iDeal.Api.Data.Entity;
+using iDeal.Api.Models;
+using Serilog;
+
+namespace iDeal.Api.Tests;
+
+public class CommonRuleTests
+{
+    [Theory]
+    [InlineData("en", "Item not found.")]
+    [InlineData("en-US", "Item not found.")]
+    [InlineData("fr", "Élément introuvable.")]
+    [InlineData("fr-FR", "Élément introuvable.")]
+    [InlineData("fr-CA", "Item not found.")]
+    [InlineData("", "Item not found.")]
+    public void ResourceModel_picks_the_language(string language, string expected)
+    {
+        Assert.Equal(expected, new ResourceModel(language).GetResourceMessage("EXCP_ITEM_NOT_FOUND"));
+    }
+
+    [Fact]
+    public void ResourceModel_gives_null_for_an_unknown_key()
+    {
+        Assert.Null(new ResourceModel("en").GetResourceMessage("NO_SUCH_KEY"));
+    }
+
+    [Fact]
+    public async Task XmlContext_reads_back_each_property_type_it_wrote()
+    {
+        string repository = ApiFactory.CopyRepository();
+        try
+        {
+            var file = Path.Combine(repository, "Database", "XML_Test.xml");
+            var activities = new XmlContext<UserActivity>(Log.Logger, file);
+            var requests = new XmlContext<ResetPassReq>(Log.Logger, Path.Combine(repository, "Database", "XML_Req.xml"));
+            var when = new DateTime(2026, 3, 31, 17, 5, 9);
+            await activities.AppendAsync(new UserActivity { Id = 7, DTC = when, UpdatedBy = "admin", UpdatedFor = null, Details = "a|b" });
+            await requests.AppendAsync(new ResetPassReq { Id = 3, LoginId = "bob", IsApproved = true });
+
+            var activity = (await activities.GetAllAsync()).Single();
+            var request = await requests.GetByIdAsync(3, "Id");
+
+            Assert.Equal((7, when, "admin", "", "a|b"), (activity.Id, activity.DTC, activity.UpdatedBy, activity.UpdatedFor, activity.Details));
+            Assert.True(request!.IsApproved);
+            Assert.Equal("bob", request.LoginId);
+            await Assert.ThrowsAsync<ItemNotFoundException>(() => requests.GetByIdAsync(4, "Id"));
+        }
+        finally
+        {
+            Directory.Delete(repository, true);
+        }
+    }
+
+    [Fact]
+    public void MixEncryptDecrypt_reads_what_a_client_encrypted_and_refuses_other_forms()
+    {
+        string repository = ApiFactory.CopyRepository();
+        try
+        {
+            var configuration = ApiFactory.ConfigurationFor(repository);
+            string message = Client.Hybrid(repository, "Secret@123");
+
+            Assert.Equal("Secret@123", MixEncryptDecrypt.DecryptMixedEncryption(message, configuration, Log.Logger));
+            Assert.Throws<InvalidFormatException>(() => MixEncryptDecrypt.DecryptMixedEncryption("no-separator", configuration, Log.Logger));
+            Assert.Throws<NullValueException>(() => MixEncryptDecrypt.DecryptMixedEncryption("", configuration, Log.Logger));
+        }
+        finally
+        {
+            Directory.Delete(repository, true);
+        }
+    }
+}
