@@ -53,4 +53,50 @@ public class DepartmentTests
         var response = await factory.CreateClient().GetAsync("api/Department/getAll");
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
+
+    [Fact]
+    public async Task Departments_are_inserted_and_updated_with_audit_entries()
+    {
+        using var factory = new ApiFactory();
+        var client = await factory.SignedInClientAsync();
+
+        var first = await client.PostAsJsonAsync("api/Department/insert", new DepartmentDto { Name = "Finance", Status = "1", EmailId = "", Forms = "F1|F2", NXForms = "" });
+        await client.PostAsJsonAsync("api/Department/insert", new DepartmentDto { Name = "Risk", Status = "1", EmailId = "", Forms = "", NXForms = "" });
+        var updated = await client.PutAsJsonAsync("api/Department/update", new DepartmentDto { DeptId = 2, Name = "Market Risk", Status = "1", EmailId = "", Forms = "", NXForms = "" });
+
+        Assert.Equal(HttpStatusCode.OK, first.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
+        var all = await client.GetFromJsonAsync<List<DepartmentDto>>("api/Department/getAll");
+        Assert.Equal(new[] { "Finance", "Market Risk" }, all!.Select(d => d.Name));
+        Assert.Equal("Market Risk", (await client.GetFromJsonAsync<DepartmentDto>("api/Department/getById/2"))!.Name);
+
+        var audit = factory.ReadRows("AuditLog");
+        Assert.Equal(new[] { "Insert", "Insert", "Update" }, audit.Select(a => a.Attribute("ActionType")!.Value));
+        Assert.All(audit, a => Assert.Equal("Department", a.Attribute("ModuleName")!.Value));
+        Assert.All(audit, a => Assert.Equal("admin", a.Attribute("ActionBy")!.Value));
+        Assert.Equal("Department created.", audit[0].Attribute("Comment")!.Value);
+        Assert.Contains("Forms|null|F1,F2", audit[0].Attribute("ActionDetails")!.Value);
+        Assert.Equal("Name|Risk|Market Risk", audit[2].Attribute("ActionDetails")!.Value);
+        Assert.Equal("Department updated.", audit[2].Attribute("Comment")!.Value);
+    }
+
+    [Fact]
+    public async Task Taken_names_give_409_and_unknown_ids_404()
+    {
+        using var factory = new ApiFactory();
+        factory.WriteRows("Dept", Dept(1, "Finance", "1"), Dept(2, "Risk", "1"));
+        var client = await factory.SignedInClientAsync();
+
+        var insert = await client.PostAsJsonAsync("api/Department/insert", new DepartmentDto { Name = "FINANCE", Status = "1", EmailId = "", Forms = "", NXForms = "" });
+        var rename = await client.PutAsJsonAsync("api/Department/update", new DepartmentDto { DeptId = 2, Name = "Finance", Status = "1", EmailId = "", Forms = "", NXForms = "" });
+        var keepOwnName = await client.PutAsJsonAsync("api/Department/update", new DepartmentDto { DeptId = 2, Name = "Risk", Status = "1", EmailId = "", Forms = "", NXForms = "" });
+        var unknown = await client.PutAsJsonAsync("api/Department/update", new DepartmentDto { DeptId = 9, Name = "Other", Status = "1", EmailId = "", Forms = "", NXForms = "" });
+
+        Assert.Equal(HttpStatusCode.Conflict, insert.StatusCode);
+        Assert.Contains("A department with this name already exists.", await insert.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.Conflict, rename.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, keepOwnName.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        Assert.Single(factory.ReadRows("AuditLog"));
+    }
 }

@@ -1,5 +1,6 @@
 using RalvaZa.Resources.en;
 using iDeal.Api.Common.DTO;
+using iDeal.Api.Data.Entity;
 using iDeal.Api.Models;
 using MapsterMapper;
 using Microsoft.AspNetCore.Authorization;
@@ -28,6 +29,10 @@ namespace WebiDEAL.Controllers
             _mapper = mapper;
         }
 
+        private string Language => Request.Headers["language"].FirstOrDefault() ?? User.FindFirst("DefaultLanguage")?.Value ?? "en-US";
+
+        private string LoginId => new ClaimsModel().GetClaimValue(HttpContext.User, ClaimTypes.Name);
+
         [HttpGet("getAll")]
         public async Task<IActionResult> GetAll()
         {
@@ -51,6 +56,24 @@ namespace WebiDEAL.Controllers
             var result = await new DepartmentModel(_logger).GetDeptAsync(id, _configuration, _mapper);
             _logger.Debug("Exiting API: getById - Department: {@Department}", result);
             return Ok(result);
+        }
+
+        [HttpPost("insert")]
+        public async Task<IActionResult> Insert([FromBody] DepartmentDto departmentDto)
+        {
+            _logger.Debug("Entering API: Insert - Parameters: Department = {@Department}", departmentDto);
+            var result = await new DepartmentModel(_logger).InsertDeptAsync(_configuration, LoginId, ControllerContext.ActionDescriptor.ControllerName, Language, _mapper.Map<Dept>(departmentDto));
+            _logger.Debug("Exiting API: Insert - Result: {@Result}", result);
+            return StatusCode(result.StatusCode, result);
+        }
+
+        [HttpPut("update")]
+        public async Task<IActionResult> Update([FromBody] DepartmentDto departmentDto)
+        {
+            _logger.Debug("Entering API: Update - Parameters: Department = {@Department}", departmentDto);
+            var result = await new DepartmentModel(_logger).UpdateDeptAsync(_configuration, LoginId, ControllerContext.ActionDescriptor.ControllerName, Language, _mapper.Map<Dept>(departmentDto));
+            _logger.Debug("Exiting API: Update - Result: {@Result}", result);
+            return StatusCode(result.StatusCode, result);
         }
     }
 }
