@@ -217,6 +217,7 @@ namespace iDeal.Api.Models
                 _logger.Warning("User not found for ID: {UserId}. Update operation aborted.", userEntity.LoginId);
                 return OperationResult.Failed(400, "UpdateUser", resourceHelper.GetResourceMessage("USER_NOT_FOUND"));
             }
+            var oldUser = await userService.FindByLoginId(userEntity.LoginId);
 
             _logger.Debug("Checking if another user exists with LoginId: {LoginId} excluding UserId: {UserId}", userEntity.LoginId, userEntity.UserId);
 
@@ -241,6 +242,7 @@ namespace iDeal.Api.Models
             if (updateResult)
             {
                 _logger.Information("User with ID: {UserId} successfully updated.", userEntity.LoginId);
+                await new UserActivityModel(_logger, configuration).UpdateUserLog(oldUser, user, paramLoginId);
                 return OperationResult.Successful();
             }
 
@@ -253,13 +255,14 @@ namespace iDeal.Api.Models
            
             var resourceHelper = new ResourceModel(language);
             var dataConetxt = new DataContext<User>(_logger,configuration);
-            var user = await dataConetxt.GetByIdAsync(userId, "RoleId");
+            var user = await dataConetxt.GetByIdAsync(userId, "UserId");
             if (user == null || user.Status == "2")
             {
                 _logger.Warning("User with ID: {UserId} not found or already marked as deleted.", userId);
                 return OperationResult.Failed(404, "DeleteUser", resourceHelper.GetResourceMessage("USER_NOT_FOUND"));
             }
 
+            var oldStatus = user.Status;
             user.Status = "2"; // Mark as deleted
             var userService = new UserService(_logger, configuration);
 
@@ -267,6 +270,7 @@ namespace iDeal.Api.Models
             if (updateResult)
             {
                 _logger.Information("User with ID: {UserId} successfully marked as deleted.", userId);
+                await new UserActivityModel(_logger, configuration).DeleteUserLog(user, oldStatus, loginId);
                 return OperationResult.Successful();
             }
 
@@ -325,6 +329,7 @@ namespace iDeal.Api.Models
              if (updateResult)
             {
                 _logger.Information("Password updated successfully for LoginId: {LoginId}", loginId);
+                await new UserActivityModel(_logger, configuration).UpdatePasswordNewLog(passwordDto, loginId, user);
                 return OperationResult.Successful();
             }
 
@@ -387,6 +392,7 @@ namespace iDeal.Api.Models
             if (updateResult)
             {
                 _logger.Information("Password updated successfully for LoginId: {LoginId}", loginId);
+                await new UserActivityModel(_logger, configuration).UpdatePasswordLog(currentPassword, decryptedNewPassword, loginId, user);
                 return OperationResult.Successful();
             }
 
@@ -431,6 +437,7 @@ namespace iDeal.Api.Models
                 _logger.Warning("New password matches one of the last five passwords for LoginId: {LoginId}", userEntity.LoginId);
                 return OperationResult.Failed(400, "ForgotPassword", resourceHelper.GetResourceMessage("USER_NEW_PASSWORD_SAME_AS_OLD"));
             }
+            var oldUser = await userService.FindByLoginId(userEntity.LoginId);
 
             user.FifthPassword = user.FourthPassword;
             user.FourthPassword = user.ThirdPassword;
@@ -446,6 +453,7 @@ namespace iDeal.Api.Models
             if (updateResult)
             {
                 _logger.Information("Password reset successful for LoginId: {LoginId}", userEntity.LoginId);
+                await new UserActivityModel(_logger, configuration).ForgotPasswordLog(decryptedNewPassword, userEntity.LoginId, oldUser);
                 return OperationResult.Successful();
             }
 
@@ -486,10 +494,11 @@ namespace iDeal.Api.Models
             {
                 unapprovedRequest.RequestTime = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
           
-                var updateResult = await resetContext.UpdateAsync(unapprovedRequest, "LoginId");
+                var updateResult = await resetContext.UpdateAsync(unapprovedRequest, "Id");
                 if (updateResult)
                 {
                     _logger.Information("Existing reset request updated successfully for LoginId: {LoginId}", loginId);
+                    await new UserActivityModel(_logger, configuration).AddResetRequestLog(loginId);
                     return OperationResult.Successful();
                 }
 
@@ -520,6 +529,7 @@ namespace iDeal.Api.Models
             if (addResult)
             {
                 _logger.Information("New reset request created successfully for LoginId: {LoginId}", loginId);
+                await new UserActivityModel(_logger, configuration).AddResetRequestLog(loginId);
                 return OperationResult.Successful();
             }
 
@@ -570,6 +580,7 @@ namespace iDeal.Api.Models
                 _logger.Warning("Generated password matches one of the last five passwords for LoginId: {LoginId}", resetDto.LoginId);
                 return OperationResult.Failed(400, "ResetPassword", resourceHelper.GetResourceMessage("USER_NEW_PASSWORD_SAME_AS_OLD"));
             }
+            var oldUser = await userService.FindByLoginId(resetDto.LoginId);
 
             user.FifthPassword = user.FourthPassword;
             user.FourthPassword = user.ThirdPassword;
@@ -586,12 +597,13 @@ namespace iDeal.Api.Models
             if (userUpdateResult)
             {
                 _logger.Information("Password reset approved for LoginId: {LoginId}. Updating reset request.", resetDto.LoginId);
+                await new UserActivityModel(_logger, configuration).ResetPasswordLog(adminLoginId, resetDto.LoginId, randomPassword, oldUser);
 
                 unapprovedRequest.IsApproved = true;
                 unapprovedRequest.ApproveTime = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
                 unapprovedRequest.ApprovedBy = adminLoginId;
                 
-                var resetUpdateResult = await resetContext.UpdateAsync(unapprovedRequest, "LoginId");
+                var resetUpdateResult = await resetContext.UpdateAsync(unapprovedRequest, "Id");
 
                 if (resetUpdateResult)
                 {
