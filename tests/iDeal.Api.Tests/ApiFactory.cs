@@ -58,6 +58,18 @@ public class ApiFactory : WebApplicationFactory<Program>
         return target;
     }
 
+    /// <summary>Creates a Sqlite database from the shipped schema; gives its connection string.</summary>
+    public static string CreateSqliteDatabase(string repositoryPath)
+    {
+        string connectionString = "Data Source=" + Path.Combine(repositoryPath, "ideal.db");
+        using var connection = new System.Data.SQLite.SQLiteConnection(connectionString);
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = File.ReadAllText(Path.Combine(repositoryPath, "Sqlite.sql"));
+        command.ExecuteNonQuery();
+        return connectionString;
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);

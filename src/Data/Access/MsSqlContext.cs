@@ -109,8 +109,8 @@ namespace iDeal.Api.Data.Access
         {
             _logger.Debug("Entering GetByIdAsync method to retrieve {EntityType} with Id: {Id}", typeof(T).Name, id);
 
-            // Created before the query. If no row matches, this instance is returned with its
-            // default property values.
+            // Created before the query. If no row matches, it is set to null and reported as
+            // ItemNotFoundException below.
             var item = Activator.CreateInstance<T>();
 
             try
@@ -120,7 +120,7 @@ namespace iDeal.Api.Data.Access
                     _logger.Debug("Opening database connection for {EntityType}.", typeof(T).Name);
                     await connection.OpenAsync();
 
-                    var query = $"SELECT * FROM [{typeof(T).Name}] WHERE Id = @Id";
+                    var query = $"SELECT * FROM [{typeof(T).Name}] WHERE {QuoteIdentifier(idName)} = @Id";
                     _logger.Debug("Executing query: {Query} with parameter @Id = {Id}", query, id);
 
                     using (var command = new SqlCommand(query, connection))
@@ -160,6 +160,7 @@ namespace iDeal.Api.Data.Access
                         else
                         {
                             _logger.Warning("No record found for {EntityType} with Id: {Id}.", typeof(T).Name, id);
+                            item = null;
                         }
                     }
                 }
@@ -178,8 +179,7 @@ namespace iDeal.Api.Data.Access
 
         /// <summary>
         /// Returns every row whose column equals the value, with the value sent as a string
-        /// parameter. An empty result throws ItemNotFoundException, whereas GetAllAsync returns an
-        /// empty list.
+        /// parameter. An empty result gives an empty list, as GetAllAsync does.
         /// </summary>
         public async Task<List<T>> GetByAttributeAsync(string name, string value)
         {
@@ -234,12 +234,6 @@ namespace iDeal.Api.Data.Access
             {
                 _logger.Error(ex, "Database access error occurred while executing GetByAttributeAsync with {Name} = {Value}", name, value);
                 throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
-            }
-
-            if (items.Count == 0)
-            {
-                _logger.Warning("No items found for {EntityType} with Attribute: {AttributeName} and Value: {Value}.", typeof(T).Name, name, value);
-                throw new ItemNotFoundException("EXCP_ITEM_NOT_FOUND");
             }
 
             return items;
@@ -315,12 +309,6 @@ namespace iDeal.Api.Data.Access
             {
                 _logger.Error(ex, "Database access error occurred while executing GetByAttributesAsync with attributes: {@Attributes}", attributes);
                 throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
-            }
-
-            if (items.Count == 0)
-            {
-                _logger.Warning("No items found for attributes: {@Attributes}", attributes);
-                throw new ItemNotFoundException("EXCP_ITEM_NOT_FOUND");
             }
 
             return items;
@@ -516,7 +504,7 @@ namespace iDeal.Api.Data.Access
         }
 
         /// <summary>
-        /// Matches the row on the property and column named Id, and overwrites every other column,
+        /// Matches the row on the property and column that idName names, and overwrites every other column,
         /// nulls included. Returns false when no row matched.
         /// </summary>
         public async Task<bool> UpdateAsync(T item, string idName)
@@ -528,18 +516,19 @@ namespace iDeal.Api.Data.Access
                     _logger.Debug("Opening database connection to update item: {@Item}", item);
                     await connection.OpenAsync();
 
-                    // If T has no Id property, this is null and @Id becomes NULL. "[Id] = NULL"
+                    // If T has no property named idName, this is null and @Id becomes NULL. "= NULL"
                     // matches no row, so the update returns false.
-                    var idValue = typeof(T).GetProperty("Id")?.GetValue(item);
-                    var setClause = string.Join(", ", typeof(T).GetProperties().Where(p => p.Name != "Id")
+                    var idProperty = typeof(T).GetProperty(idName, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
+                    var idValue = idProperty?.GetValue(item);
+                    var setClause = string.Join(", ", typeof(T).GetProperties().Where(p => p != idProperty)
                         .Select(p => $"[{p.Name}] = @{p.Name}"));
-                    var query = $"UPDATE [{typeof(T).Name}] SET {setClause} WHERE [Id] = @Id";
+                    var query = $"UPDATE [{typeof(T).Name}] SET {setClause} WHERE {QuoteIdentifier(idName)} = @Id";
 
                     using (var command = new SqlCommand(query, connection))
                     {
                         foreach (var prop in typeof(T).GetProperties())
                         {
-                            if (prop.Name != "Id")
+                            if (prop != idProperty)
                             {
                                 var value = prop.GetValue(item);
                                 if (value == null)

@@ -141,7 +141,14 @@ namespace iDeal.Api.Data.Access
                     await connection.OpenAsync();
                     _logger.Debug("Oracle connection opened successfully for GetByIdAsync.");
 
-                    var query = "SELECT * FROM \"" + typeof(T).Name + "\" WHERE Id = :Id";
+                    // idName is written into the query text, so it must be a plain identifier.
+                    if (!IsValidIdentifier(idName))
+                    {
+                        _logger.Warning("Invalid attribute name {AttributeName} in GetByIdAsync.", idName);
+                        throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
+                    }
+
+                    var query = "SELECT * FROM \"" + typeof(T).Name + "\" WHERE " + idName + " = :Id";
 
                     using (var command = new OracleCommand(query, connection))
                     {
@@ -175,6 +182,10 @@ namespace iDeal.Api.Data.Access
 
 
                             _logger.Debug("GetByIdAsync executed successfully for {EntityType} with Id: {Id}.", typeof(T).Name, id);
+                        }
+                        else
+                        {
+                            item = null;
                         }
                     }
                 }
@@ -266,14 +277,7 @@ namespace iDeal.Api.Data.Access
                 throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
             }
 
-            // An empty result is raised as ItemNotFoundException instead of being returned as an
-            // empty list, unlike GetAllAsync.
-            if (items.Count == 0)
-            {
-                _logger.Warning("No items found for {EntityType} with {AttributeName} = {AttributeValue}", typeof(T).Name, name, value);
-                throw new ItemNotFoundException("EXCP_ITEM_NOT_FOUND");
-            }
-
+            // An empty result is returned as an empty list, as GetAllAsync does.
             return items;
 
         }
@@ -358,13 +362,7 @@ namespace iDeal.Api.Data.Access
                 throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
             }
 
-            // An empty result throws ItemNotFoundException rather than returning an empty list.
-            if (items.Count == 0)
-            {
-                _logger.Warning("No items found for {EntityType} with attributes {@Attributes}", typeof(T).Name, attributes);
-                throw new ItemNotFoundException("EXCP_ITEM_NOT_FOUND");
-            }
-
+            // An empty result is returned as an empty list.
             return items;
         }
 
@@ -587,20 +585,28 @@ namespace iDeal.Api.Data.Access
                     await connection.OpenAsync();
                     _logger.Debug("Oracle connection opened successfully for UpdateAsync.");
 
-                    var idValue = typeof(T).GetProperty("Id")?.GetValue(item);
+                    // idName is written into the query text, so it must be a plain identifier.
+                    if (!IsValidIdentifier(idName))
+                    {
+                        _logger.Warning("Invalid attribute name {AttributeName} in UpdateAsync.", idName);
+                        throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
+                    }
+
+                    var idProperty = typeof(T).GetProperty(idName, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
+                    var idValue = idProperty?.GetValue(item);
                     var updates = string.Join(", ", typeof(T).GetProperties()
-                                                             .Where(p => p.Name != "Id")
+                                                             .Where(p => p != idProperty)
                                                              .Select(p => $"{p.Name} = :{p.Name}"));
-                    // Id is left out of SET and its parameter is added last, matching its place at
-                    // the end of the statement. Example: properties Id, Name and Active give
-                    // UPDATE "Customer" SET Name = :Name, Active = :Active WHERE Id = :Id.
-                    var updateQuery = $"UPDATE \"{typeof(T).Name}\" SET {updates} WHERE Id = :Id";
+                    // The key is left out of SET and its parameter is added last, matching its place
+                    // at the end of the statement. Example: idName Id and properties Id, Name and Active
+                    // give UPDATE "Customer" SET Name = :Name, Active = :Active WHERE Id = :Id.
+                    var updateQuery = $"UPDATE \"{typeof(T).Name}\" SET {updates} WHERE {idName} = :Id";
 
                     using (var command = new OracleCommand(updateQuery, connection))
                     {
                         foreach (var property in typeof(T).GetProperties())
                         {
-                            if (property.Name == "Id") continue; // Skip Id in SET clause
+                            if (property == idProperty) continue; // Skip the key in SET clause
                             var value = property.GetValue(item);
                             if (value == null)
                             {
@@ -620,8 +626,8 @@ namespace iDeal.Api.Data.Access
                         }
 
                         // This must stay after the loop so that :Id is the final parameter. With
-                        // no property named exactly "Id", this binds NULL, no row matches "Id =
-                        // NULL", and the method returns false.
+                        // no property named idName, this binds NULL, no row matches "= NULL", and
+                        // the method returns false.
                         command.Parameters.Add(new OracleParameter(":Id", idValue ?? DBNull.Value));
                         var result = await command.ExecuteNonQueryAsync();
                         _logger.Debug("UpdateAsync executed successfully, affected rows: {AffectedRows}.", result);

@@ -117,8 +117,8 @@ public class SqliteContext<T> : IDataContext<T> where T : class
             throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
         }
 
-        // An empty table gives an empty list here. The attribute lookups throw
-        // ItemNotFoundException when nothing matches.
+        // An empty table gives an empty list here, as nothing matching does in the attribute
+        // lookups.
         return items;
     }
 
@@ -133,8 +133,15 @@ public class SqliteContext<T> : IDataContext<T> where T : class
     {
         _logger.Debug("Entering GetByIdAsync for {EntityType} with ID {Id}", typeof(T).Name, id);
         // The instance is created up front and filled from the first row only. Any further rows
-        // with the same Id are ignored.
+        // with the same id are ignored.
         T item = Activator.CreateInstance<T>();
+
+        // idName is written into the query text, so it must name a model property.
+        if (!IsKnownColumn(idName))
+        {
+            _logger.Warning("Unknown attribute {AttributeName} for {EntityType}.", idName, typeof(T).Name);
+            throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
+        }
 
         try
         {
@@ -145,7 +152,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                 _logger.Debug("SQLite connection opened successfully.");
 
                 // Use parameterized query to avoid SQL injection
-                string query = $"SELECT * FROM [{typeof(T).Name}] WHERE Id = @Id";
+                string query = $"SELECT * FROM [{typeof(T).Name}] WHERE {idName} = @Id";
                 _logger.Debug("Executing query: {Query} with parameter ID: {Id}", query, id);
 
                 using (var command = connection.CreateCommand())
@@ -225,7 +232,6 @@ public class SqliteContext<T> : IDataContext<T> where T : class
     /// <param name="name">The name of the attribute to filter by.</param>
     /// <param name="value">The value of the attribute to filter by.</param>
     /// <returns>A task that represents the asynchronous operation. The task result contains the list of items.</returns>
-    /// <exception cref="ItemNotFoundException">Thrown when no items are found with the specified attribute and value.</exception>
     /// <exception cref="DatabaseAccessException">Thrown when there is an error accessing the database.</exception>
     public async Task<List<T>> GetByAttributeAsync(string name, string value)
     {
@@ -310,14 +316,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
             throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
         }
 
-        // A query that runs but matches nothing is reported as ItemNotFoundException, not as an
-        // empty list.
-        if (items.Count == 0)
-        {
-            _logger.Warning("No items found for {EntityType} with {AttributeName} = {AttributeValue}", typeof(T).Name, name, value);
-            throw new ItemNotFoundException("EXCP_ITEM_NOT_FOUND");
-        }
-
+        // A query that runs but matches nothing gives an empty list, which callers take as "none".
         return items;
     }
 
@@ -326,7 +325,6 @@ public class SqliteContext<T> : IDataContext<T> where T : class
     /// </summary>
     /// <param name="attributes">The attribute names and values to filter by.</param>
     /// <returns>A task that represents the asynchronous operation. The task result contains the list of items.</returns>
-    /// <exception cref="ItemNotFoundException">Thrown when no items are found with the specified attributes and values.</exception>
     /// <exception cref="DatabaseAccessException">Thrown when there is an error accessing the database.</exception>
     public async Task<List<T>> GetByAttributesAsync(Dictionary<string, string> attributes)
     {
@@ -417,14 +415,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
             throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
         }
 
-        // As with the single attribute lookup, zero matches throw instead of returning an empty
-        // list.
-        if (items.Count == 0)
-        {
-            _logger.Warning("No items found for {EntityType} with attributes {@Attributes}", typeof(T).Name, attributes);
-            throw new ItemNotFoundException("EXCP_ITEM_NOT_FOUND");
-        }
-
+        // As with the single attribute lookup, zero matches give an empty list.
         return items;
     }
 
@@ -468,9 +459,9 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                         // Gestion des valeurs booléennes
                         else if (prop.PropertyType == typeof(bool))
                         {
-                            // Flags are stored as the characters '1' and '0'. The readers map the
-                            // string "1" back to true.
-                            var charValue = (bool)value ? '1' : '0';
+                            // Flags are stored as the one-character texts "1" and "0" (a char would
+                            // be bound as its code, "49"). The readers map "1" back to true.
+                            var charValue = (bool)value ? "1" : "0";
                             _logger.Debug("Setting parameter @{ParameterName} with boolean value: {BoolValue}", prop.Name, charValue);
                             command.Parameters.Add(new SQLiteParameter("@" + prop.Name, charValue));
                         }
@@ -549,7 +540,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                                 // Gestion des valeurs booléennes
                                 else if (prop.PropertyType == typeof(bool))
                                 {
-                                    var charValue = (bool)value ? '1' : '0';
+                                    var charValue = (bool)value ? "1" : "0";
                                     command.Parameters.Add(new SQLiteParameter("@" + prop.Name, charValue));
                                     _logger.Debug("Setting parameter @{ParameterName} with boolean value: {BoolValue}", prop.Name, charValue);
                                 }
@@ -702,6 +693,12 @@ public class SqliteContext<T> : IDataContext<T> where T : class
     public async Task<bool> UpdateAsync(T item, string idName)
     {
         _logger.Debug("Entering UpdateAsync for {EntityType}.", typeof(T).Name);
+        // idName is written into the query text, so it must name a model property.
+        if (!IsKnownColumn(idName))
+        {
+            _logger.Warning("Unknown attribute {AttributeName} for {EntityType}.", idName, typeof(T).Name);
+            throw new DatabaseAccessException("EXCP_DATABASE_ACCESS_ERROR");
+        }
         try
         {
             using (var connection = new SQLiteConnection(_connectionString))
@@ -709,18 +706,17 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                 await connection.OpenAsync();
                 _logger.Debug("SQLite connection opened successfully for UpdateAsync.");
 
-                // The key is read from a property named exactly "Id". If there is no such
-                // property, id is null and the WHERE clause compares against NULL. That matches no
-                // row, so the method returns false.
-                var id = typeof(T).GetProperty("Id")?.GetValue(item); // Assuming item has an Id property
-                // Id is left out of SET, so an update never changes the key. It is bound
+                // The key is read from the property that idName names, ignoring case.
+                var idProperty = typeof(T).GetProperties().First(p => string.Equals(p.Name, idName, StringComparison.OrdinalIgnoreCase));
+                var id = idProperty.GetValue(item);
+                // The key is left out of SET, so an update never changes it. It is bound
                 // separately below as the WHERE value. For a model with Id, Name and Active, this
                 // gives "Name = @Name, Active = @Active".
                 var setClause = string.Join(", ", typeof(T).GetProperties()
-                    .Where(p => p.Name != "Id") // Exclude Id from update
+                    .Where(p => p != idProperty) // Exclude the key from update
                     .Select(p => $"{p.Name} = @{p.Name}"));
 
-                var query = $"UPDATE {typeof(T).Name} SET {setClause} WHERE Id = @Id";
+                var query = $"UPDATE {typeof(T).Name} SET {setClause} WHERE {idProperty.Name} = @Id";
 
                 using (var command = connection.CreateCommand())
                 {
@@ -728,7 +724,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
 
                     foreach (var prop in typeof(T).GetProperties())
                     {
-                        if (prop.Name != "Id")
+                        if (prop != idProperty)
                         {
                             var value = prop.GetValue(item);
 
@@ -741,7 +737,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                             // Gestion des valeurs booléennes
                             else if (prop.PropertyType == typeof(bool))
                             {
-                                var charValue = (bool)value ? '1' : '0';
+                                var charValue = (bool)value ? "1" : "0";
                                 _logger.Debug("Setting parameter @{ParameterName} with boolean value: {BoolValue}", prop.Name, charValue);
                                 command.Parameters.Add(new SQLiteParameter("@" + prop.Name, charValue));
                             }
@@ -752,14 +748,14 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                             }
                         }
                     }
-                    // This is added after the loop because the loop skips Id. Without this line
-                    // @Id would have no binding.
+                    // This is added after the loop because the loop skips the key. Without this
+                    // line @Id would have no binding.
                     command.Parameters.AddWithValue("@Id", id ?? DBNull.Value);
 
                     var rowsAffected = await command.ExecuteNonQueryAsync();
                     _logger.Debug("UpdateAsync executed successfully, affected rows: {AffectedRows}.", rowsAffected);
 
-                    // A false result means no row matched the Id. A SQL failure throws instead.
+                    // A false result means no row matched the key. A SQL failure throws instead.
                     return rowsAffected > 0;
                 }
             }
