@@ -13,39 +13,37 @@ namespace iDeal.Api.Tests;
 
 /// <summary>
 /// Hosts the real Program on a temporary copy of src/Repository, with optional extra settings.
+/// The host starts at the first client, so a test may also use only the copy and the settings.
 /// </summary>
 public class ApiFactory : WebApplicationFactory<Program>
 {
     public string RepositoryPath { get; } = CopyRepository();
     public string DatabasePath => Path.Combine(RepositoryPath, "Database") + "/";
-    private readonly Dictionary<string, string?> _settings;
+    /// <summary>The host's settings; they may change until the first client is made.</summary>
+    public Dictionary<string, string?> Settings { get; }
 
     public ApiFactory(Dictionary<string, string?>? settings = null)
     {
-        _settings = new Dictionary<string, string?>
+        Settings = new Dictionary<string, string?>
         {
             ["RepositoryPath"] = RepositoryPath,
             ["XmlDataBasePath"] = "Database/",
         };
         foreach (var setting in settings ?? new())
         {
-            _settings[setting.Key] = setting.Value;
+            Settings[setting.Key] = setting.Value;
         }
     }
 
     /// <summary>The factory's settings, for calling the models and stores directly.</summary>
-    public IConfiguration Configuration => new ConfigurationBuilder().AddInMemoryCollection(_settings).Build();
-
-    public static IConfiguration ConfigurationFor(string repositoryPath) => new ConfigurationBuilder()
-        .AddInMemoryCollection(new Dictionary<string, string?> { ["RepositoryPath"] = repositoryPath, ["XmlDataBasePath"] = "Database/" })
-        .Build();
+    public IConfiguration Configuration => new ConfigurationBuilder().AddInMemoryCollection(Settings).Build();
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(_settings));
+        builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(Settings));
     }
 
-    public static string CopyRepository()
+    private static string CopyRepository()
     {
         string target = Path.Combine(Path.GetTempPath(), "ideal-tests-" + Guid.NewGuid().ToString("N"));
         string source = Path.Combine(AppContext.BaseDirectory, "Repository");

@@ -30,46 +30,31 @@ public class CommonRuleTests
     [Fact]
     public async Task XmlContext_reads_back_each_property_type_it_wrote()
     {
-        string repository = ApiFactory.CopyRepository();
-        try
-        {
-            var file = Path.Combine(repository, "Database", "XML_Test.xml");
-            var activities = new XmlContext<UserActivity>(Log.Logger, file);
-            var requests = new XmlContext<ResetPassReq>(Log.Logger, Path.Combine(repository, "Database", "XML_Req.xml"));
-            var when = new DateTime(2026, 3, 31, 17, 5, 9);
-            await activities.AppendAsync(new UserActivity { Id = 7, DTC = when, UpdatedBy = "admin", UpdatedFor = null, Details = "a|b" });
-            await requests.AppendAsync(new ResetPassReq { Id = 3, LoginId = "bob", IsApproved = true });
+        using var factory = new ApiFactory();
+        var activities = new XmlContext<UserActivity>(Log.Logger, factory.DatabasePath + "XML_Test.xml");
+        var requests = new XmlContext<ResetPassReq>(Log.Logger, factory.DatabasePath + "XML_Req.xml");
+        var when = new DateTime(2026, 3, 31, 17, 5, 9);
+        await activities.AppendAsync(new UserActivity { Id = 7, DTC = when, UpdatedBy = "admin", UpdatedFor = null, Details = "a|b" });
+        await requests.AppendAsync(new ResetPassReq { Id = 3, LoginId = "bob", IsApproved = true });
 
-            var activity = (await activities.GetAllAsync()).Single();
-            var request = await requests.GetByIdAsync(3, "Id");
+        var activity = (await activities.GetAllAsync()).Single();
+        var request = await requests.GetByIdAsync(3, "Id");
 
-            Assert.Equal((7, when, "admin", "", "a|b"), (activity.Id, activity.DTC, activity.UpdatedBy, activity.UpdatedFor, activity.Details));
-            Assert.True(request!.IsApproved);
-            Assert.Equal("bob", request.LoginId);
-            await Assert.ThrowsAsync<ItemNotFoundException>(() => requests.GetByIdAsync(4, "Id"));
-        }
-        finally
-        {
-            Directory.Delete(repository, true);
-        }
+        Assert.Equal((7, when, "admin", "", "a|b"), (activity.Id, activity.DTC, activity.UpdatedBy, activity.UpdatedFor, activity.Details));
+        Assert.True(request!.IsApproved);
+        Assert.Equal("bob", request.LoginId);
+        await Assert.ThrowsAsync<ItemNotFoundException>(() => requests.GetByIdAsync(4, "Id"));
     }
 
     [Fact]
     public void MixEncryptDecrypt_reads_what_a_client_encrypted_and_refuses_other_forms()
     {
-        string repository = ApiFactory.CopyRepository();
-        try
-        {
-            var configuration = ApiFactory.ConfigurationFor(repository);
-            string message = Client.Hybrid(repository, "Secret@123");
+        using var factory = new ApiFactory();
+        var configuration = factory.Configuration;
+        string message = Client.Hybrid(factory.RepositoryPath, "Secret@123");
 
-            Assert.Equal("Secret@123", MixEncryptDecrypt.DecryptMixedEncryption(message, configuration, Log.Logger));
-            Assert.Throws<InvalidFormatException>(() => MixEncryptDecrypt.DecryptMixedEncryption("no-separator", configuration, Log.Logger));
-            Assert.Throws<NullValueException>(() => MixEncryptDecrypt.DecryptMixedEncryption("", configuration, Log.Logger));
-        }
-        finally
-        {
-            Directory.Delete(repository, true);
-        }
+        Assert.Equal("Secret@123", MixEncryptDecrypt.DecryptMixedEncryption(message, configuration, Log.Logger));
+        Assert.Throws<InvalidFormatException>(() => MixEncryptDecrypt.DecryptMixedEncryption("no-separator", configuration, Log.Logger));
+        Assert.Throws<NullValueException>(() => MixEncryptDecrypt.DecryptMixedEncryption("", configuration, Log.Logger));
     }
 }

@@ -62,16 +62,9 @@ public class HelperRuleTests
     [Fact]
     public void CommonModel_decrypts_a_message_made_with_the_shipped_public_key()
     {
-        string repository = ApiFactory.CopyRepository();
-        try
-        {
-            var configuration = ApiFactory.ConfigurationFor(repository);
-            Assert.Equal("Top secret", CommonModel.DecryptMixedEncryption(configuration, Client.Hybrid(repository, "Top secret")));
-            Assert.Throws<InvalidDataException>(() => CommonModel.DecryptMixedEncryption(configuration, "just text"));
-        }
-        finally
-        {
-            Directory.Delete(repository, true);
-        }
+        using var factory = new ApiFactory();
+        var configuration = factory.Configuration;
+        Assert.Equal("Top secret", CommonModel.DecryptMixedEncryption(configuration, Client.Hybrid(factory.RepositoryPath, "Top secret")));
+        Assert.Throws<InvalidDataException>(() => CommonModel.DecryptMixedEncryption(configuration, "just text"));
     }
 }

@@ -10,10 +10,8 @@ namespace iDeal.Api.Tests;
 
 public class StoreTests
 {
-    private static async Task SignInAndKeepDepartments(Func<string, Dictionary<string, string?>> settingsFor)
+    private static async Task SignInAndKeepDepartments(ApiFactory factory)
     {
-        string repository = ApiFactory.CopyRepository();
-        using var factory = new ApiFactory(settingsFor(repository));
         var client = await factory.SignedInClientAsync();
 
         var insert = await client.PostAsJsonAsync("api/Department/insert", new DepartmentDto { Name = "Finance", Status = "1", EmailId = "", Forms = "", NXForms = "" });
@@ -27,58 +25,55 @@ public class StoreTests
         Assert.Equal(HttpStatusCode.OK, update.StatusCode);
         Assert.Equal("Market Risk", read!.Name);
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
-        Directory.Delete(repository, true);
     }
 
     [Fact]
-    public Task Json_store_signs_in_and_keeps_departments() =>
-        SignInAndKeepDepartments(repository => new() { ["SourceType"] = "Json" });
-
-    [Fact]
-    public Task Sqlite_store_signs_in_and_keeps_departments() =>
-        SignInAndKeepDepartments(repository => new() { ["SourceType"] = "Sqlite", ["ConnectionString"] = ApiFactory.CreateSqliteDatabase(repository) });
-
-    private static async Task StoreRules(Func<string, IDataContext<Dept>> depts, Func<string, IDataContext<ResetPassReq>> requests)
+    public async Task Json_store_signs_in_and_keeps_departments()
     {
-        string repository = ApiFactory.CopyRepository();
-        try
-        {
-            var deptContext = depts(repository);
-            var requestContext = requests(repository);
-            await deptContext.AppendAsync(new Dept { DeptId = 4, Name = "Finance", Status = "1" });
-            await deptContext.AppendAsync(new Dept { DeptId = 7, Name = "Risk", Status = "1" });
-            await requestContext.AppendAsync(new ResetPassReq { Id = 1, LoginId = "alice", IsApproved = true });
-            await requestContext.AppendAsync(new ResetPassReq { Id = 2, LoginId = "alice", IsApproved = false });
-
-            Assert.True(await deptContext.UpdateAsync(new Dept { DeptId = 7, Name = "Market Risk", Status = "1" }, "DeptId"));
-            Assert.Equal("Market Risk", (await deptContext.GetByIdAsync(7, "DeptId"))!.Name);
-            Assert.Equal("Finance", (await deptContext.GetByIdAsync(4, "DeptId"))!.Name);
-            Assert.Empty(await deptContext.GetByAttributeAsync("Name", "Treasury"));
-            Assert.Empty(await deptContext.GetByAttributesAsync(new() { ["Name"] = "Risk", ["Status"] = "1" }));
-            await Assert.ThrowsAsync<ItemNotFoundException>(() => deptContext.GetByIdAsync(5, "DeptId"));
-
-            var request = await requestContext.GetByIdAsync(2, "Id");
-            request!.IsApproved = true;
-            Assert.True(await requestContext.UpdateAsync(request, "Id"));
-            Assert.Equal(new[] { true, true }, (await requestContext.GetByAttributeAsync("LoginId", "alice")).Select(r => r.IsApproved));
-        }
-        finally
-        {
-            Directory.Delete(repository, true);
-        }
+        using var factory = new ApiFactory(new() { ["SourceType"] = "Json" });
+        await SignInAndKeepDepartments(factory);
     }
 
     [Fact]
-    public Task Json_store_rules() => StoreRules(
-        repository => new JsonContext<Dept>(Log.Logger, ApiFactory.ConfigurationFor(repository)),
-        repository => new JsonContext<ResetPassReq>(Log.Logger, ApiFactory.ConfigurationFor(repository)));
+    public async Task Sqlite_store_signs_in_and_keeps_departments()
+    {
+        using var factory = new ApiFactory(new() { ["SourceType"] = "Sqlite" });
+        factory.Settings["ConnectionString"] = ApiFactory.CreateSqliteDatabase(factory.RepositoryPath);
+        await SignInAndKeepDepartments(factory);
+    }
+
+    private static async Task StoreRules(IDataContext<Dept> deptContext, IDataContext<ResetPassReq> requestContext)
+    {
+        await deptContext.AppendAsync(new Dept { DeptId = 4, Name = "Finance", Status = "1" });
+        await deptContext.AppendAsync(new Dept { DeptId = 7, Name = "Risk", Status = "1" });
+        await requestContext.AppendAsync(new ResetPassReq { Id = 1, LoginId = "alice", IsApproved = true });
+        await requestContext.AppendAsync(new ResetPassReq { Id = 2, LoginId = "alice", IsApproved = false });
+
+        Assert.True(await deptContext.UpdateAsync(new Dept { DeptId = 7, Name = "Market Risk", Status = "1" }, "DeptId"));
+        Assert.Equal("Market Risk", (await deptContext.GetByIdAsync(7, "DeptId"))!.Name);
+        Assert.Equal("Finance", (await deptContext.GetByIdAsync(4, "DeptId"))!.Name);
+        Assert.Empty(await deptContext.GetByAttributeAsync("Name", "Treasury"));
+        Assert.Empty(await deptContext.GetByAttributesAsync(new() { ["Name"] = "Risk", ["Status"] = "1" }));
+        await Assert.ThrowsAsync<ItemNotFoundException>(() => deptContext.GetByIdAsync(5, "DeptId"));
+
+        var request = await requestContext.GetByIdAsync(2, "Id");
+        request!.IsApproved = true;
+        Assert.True(await requestContext.UpdateAsync(request, "Id"));
+        Assert.Equal(new[] { true, true }, (await requestContext.GetByAttributeAsync("LoginId", "alice")).Select(r => r.IsApproved));
+    }
 
     [Fact]
-    public Task Sqlite_store_rules()
+    public async Task Json_store_rules()
     {
-        string? connectionString = null;
-        return StoreRules(
-            repository => new SqliteContext<Dept>(Log.Logger, connectionString = ApiFactory.CreateSqliteDatabase(repository)),
-            repository => new SqliteContext<ResetPassReq>(Log.Logger, connectionString!));
+        using var factory = new ApiFactory();
+        await StoreRules(new JsonContext<Dept>(Log.Logger, factory.Configuration), new JsonContext<ResetPassReq>(Log.Logger, factory.Configuration));
+    }
+
+    [Fact]
+    public async Task Sqlite_store_rules()
+    {
+        using var factory = new ApiFactory();
+        string connectionString = ApiFactory.CreateSqliteDatabase(factory.RepositoryPath);
+        await StoreRules(new SqliteContext<Dept>(Log.Logger, connectionString), new SqliteContext<ResetPassReq>(Log.Logger, connectionString));
     }
 }

@@ -12,12 +12,6 @@ namespace iDeal.Api.Tests;
 
 public class UserRuleTests
 {
-    private static UpdatePasswordDto Change(ApiFactory factory, string current, string next) => new()
-    {
-        Password = Client.Hybrid(factory.RepositoryPath, current),
-        NewPassword = Client.Hybrid(factory.RepositoryPath, next)
-    };
-
     [Fact]
     public async Task Only_the_last_five_passwords_are_refused()
     {
@@ -26,12 +20,12 @@ public class UserRuleTests
         string current = "Admin@123";
         foreach (string next in new[] { "Pass1@abc", "Pass2@abc", "Pass3@abc", "Pass4@abc", "Pass5@abc" })
         {
-            Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync("api/User/updatePassword", Change(factory, current, next))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync("api/User/updatePassword", UserTests.Change(factory, current, next))).StatusCode);
             current = next;
         }
 
-        var fifthBack = await client.PutAsJsonAsync("api/User/updatePassword", Change(factory, current, "Pass1@abc"));
-        var sixthBack = await client.PutAsJsonAsync("api/User/updatePassword", Change(factory, current, "Admin@123"));
+        var fifthBack = await client.PutAsJsonAsync("api/User/updatePassword", UserTests.Change(factory, current, "Pass1@abc"));
+        var sixthBack = await client.PutAsJsonAsync("api/User/updatePassword", UserTests.Change(factory, current, "Admin@123"));
 
         Assert.Equal(HttpStatusCode.BadRequest, fifthBack.StatusCode);
         Assert.Equal(HttpStatusCode.OK, sixthBack.StatusCode);
@@ -99,7 +93,7 @@ public class UserRuleTests
     {
         using var factory = new ApiFactory();
         var client = await factory.SignedInClientAsync();
-        await client.PutAsJsonAsync("api/User/updatePassword", Change(factory, "Admin@123", "Changed@123"));
+        await client.PutAsJsonAsync("api/User/updatePassword", UserTests.Change(factory, "Admin@123", "Changed@123"));
         await factory.CreateClient().PostAsJsonAsync("api/User/forgotPassword", new ForgotPasswordDto
         {
             LoginId = "admin", QuestionId = 1,

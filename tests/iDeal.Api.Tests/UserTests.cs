@@ -118,7 +118,7 @@ public class UserTests
         Assert.Equal(("2", "Rex"), (row.Attribute("QuestionId")!.Value, row.Attribute("Answer")!.Value));
     }
 
-    private static UpdatePasswordDto Change(ApiFactory factory, string current, string next) => new()
+    internal static UpdatePasswordDto Change(ApiFactory factory, string current, string next) => new()
     {
         Password = Client.Hybrid(factory.RepositoryPath, current),
         NewPassword = Client.Hybrid(factory.RepositoryPath, next)

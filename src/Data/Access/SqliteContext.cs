@@ -706,8 +706,9 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                 await connection.OpenAsync();
                 _logger.Debug("SQLite connection opened successfully for UpdateAsync.");
 
-                // The key is read from the property that idName names, ignoring case.
-                var idProperty = typeof(T).GetProperties().First(p => string.Equals(p.Name, idName, StringComparison.OrdinalIgnoreCase));
+                // The key is read from the property that idName names, ignoring case; the check
+                // above makes sure there is one.
+                var idProperty = typeof(T).GetProperty(idName, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance)!;
                 var id = idProperty.GetValue(item);
                 // The key is left out of SET, so an update never changes it. It is bound
                 // separately below as the WHERE value. For a model with Id, Name and Active, this
