@@ -18,7 +18,7 @@ public class LdapUserValidation : IUserValidation
 
     public LdapUserValidation(Serilog.ILogger logger, IUserService userService, Microsoft.Extensions.Configuration.IConfiguration configuration)
     {
-        _logger = logger.ForContext<UserValidation>();
+        _logger = logger.ForContext<LdapUserValidation>();
         _userService = userService;
         _configuration = configuration;
     }
@@ -37,6 +37,13 @@ public class LdapUserValidation : IUserValidation
         if (user == null)
         {
             _logger.Warning("ValidateUser: Username not found.");
+            return false;
+        }
+
+        // A bind with an empty password is an unauthenticated bind, which a directory may accept.
+        if (string.IsNullOrEmpty(Password))
+        {
+            _logger.Warning("ValidateUser: Authentication failed. Empty password.");
             return false;
         }
 

@@ -2,6 +2,8 @@ using iDeal.Api.Common.DTO;
 using iDeal.Api.Data.Entity;
 using iDeal.Api.Services.Contracts;
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace iDeal.Api.Auth;
@@ -37,7 +39,8 @@ public class SecretKeyUserValidation : IUserValidation
         }
 
         // Validate by comparing provided secret key against configured value
-        bool isAuthenticated = user != null && !string.IsNullOrEmpty(configuredSecretKey) && configuredSecretKey.Equals(userAuthDto.Password);
+        bool isAuthenticated = user != null && !string.IsNullOrEmpty(configuredSecretKey) &&
+            CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(configuredSecretKey), Encoding.UTF8.GetBytes(userAuthDto.Password ?? string.Empty));
         if (!isAuthenticated)
         {
             _logger.Warning("ValidateUser: Authentication failed. Wrong login id or secret key.");

@@ -4,6 +4,8 @@ using iDeal.Api.Data.Entity;
 using iDeal.Api.Services;
 using iDeal.Api.Services.Contracts;
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace iDeal.Api.Auth;
@@ -18,13 +20,16 @@ public class UserValidation : IUserValidation
     {
         _logger = logger.ForContext<UserValidation>();
         _configuration = configuration;
-        _userService = new UserService(logger, configuration);
+        _userService = userService;
     }
 
     public async Task<bool> ValidateUser(UserAuthenticationDto userAuthDto)
     {
         User? user = await _userService.FindByLoginId(userAuthDto.LoginId);
-        bool IsAuthenticated = user != null && (user.Password?.Equals(userAuthDto.Password) ?? false);
+        // An empty stored password (a user made under another AuthOption) matches nothing; the
+        // comparison takes the same time wherever the texts differ.
+        bool IsAuthenticated = !string.IsNullOrEmpty(user?.Password) &&
+            CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(user.Password), Encoding.UTF8.GetBytes(userAuthDto.Password ?? string.Empty));
         if(!IsAuthenticated)
             _logger.Warning("ValidateUser: Authentication failed. Wrong user name or password.");
 

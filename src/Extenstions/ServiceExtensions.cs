@@ -63,7 +63,9 @@ namespace iDeal.Api.Extenstions
                         context.HandleResponse();  // Prevents default response
                         context.Response.StatusCode = 401;
                         context.Response.ContentType = "application/json";
-                        await context.Response.WriteAsJsonAsync(new { StatusCode = 401, Message = "Unauthorized: Token is missing or invalid" });
+                        await context.Response.WriteAsJsonAsync(context.AuthenticateFailure == null
+                            ? new { StatusCode = 401, Message = "Unauthorized: Token is missing or invalid" }
+                            : new { StatusCode = 401, Message = "Authentication failed: Token is invalid or expired" });
                     },
 
                     // Handle Forbidden (occurs when the user doesn't have the permission)
@@ -72,14 +74,6 @@ namespace iDeal.Api.Extenstions
                         context.Response.StatusCode = 403;
                         context.Response.ContentType = "application/json";
                         await context.Response.WriteAsJsonAsync(new { StatusCode = 403, Message = "Forbidden: You do not have permission" });
-                    },
-
-                    // Handle Authentication Failed (for cases where the token validation fails)
-                    OnAuthenticationFailed = async context =>
-                    {
-                        context.Response.StatusCode = 401;
-                        context.Response.ContentType = "application/json";
-                        await context.Response.WriteAsJsonAsync(new { StatusCode = 401, Message = "Authentication failed: Token is invalid or expired" });
                     }
                 };
             });

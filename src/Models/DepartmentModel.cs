@@ -17,6 +17,9 @@ namespace iDeal.Api.Models;
 public class DepartmentModel
 {
     private readonly ILogger _logger;
+    // Department writes run one at a time: each reads the highest department and audit ids
+    // before it appends the next, and checks the name before it is taken.
+    private static readonly SemaphoreSlim _writeLock = new(1, 1);
 
     public DepartmentModel(ILogger logger)
     {
@@ -85,6 +88,7 @@ public class DepartmentModel
     {
         _logger.Debug("Inside InsertDeptAsync:  loginId={LoginId}, controllerName={ControllerName}, culture={Culture}",
                        loginId, controllerName, culture);
+        using var writeLock = await _writeLock.LockAsync();
         
         var resourceHelper = new ResourceModel(culture);
         var departmentContext = new DataContext<Dept>(_logger, configuration);
@@ -157,6 +161,7 @@ public class DepartmentModel
     {
         _logger.Debug("Inside UpdateDeptAsync: LoginId={LoginId}, ControllerName={ControllerName}, Language={Language}",
                        loginId, controllerName, language);
+        using var writeLock = await _writeLock.LockAsync();
         
         var resourceHelper = new ResourceModel(language);
         var departmentContext = new DataContext<Dept>(_logger, configuration);

@@ -25,7 +25,7 @@ namespace iDeal.Api.Models
                         return false;
                     break;
                 case 5: //' EmailValidator
-                    if (!Regex.IsMatch(sValue, "^[a-z0-9_\\+-]+(\\.[a-z0-9_\\+-]+)*@[a-z-]+(\\.[a-z-]+)*\\.([a-z]{2,4})$", RegexOptions.IgnoreCase))
+                    if (!Regex.IsMatch(sValue, "^[a-z0-9_\\+-]+(\\.[a-z0-9_\\+-]+)*@[a-z0-9-]+(\\.[a-z0-9-]+)*\\.([a-z]{2,})$", RegexOptions.IgnoreCase))
                         return false;
                     break;
                 case 6: //' MinLengthValidator

@@ -1,7 +1,8 @@
 // Stand-in for the LDAP directory (Active Directory in the field) that LdapUserValidation signs
 // in against. It is not a directory server: it listens on 127.0.0.1, reads its accounts from a
-// JSON file, answers a simple bind by checking the account's password and a search by evaluating
-// the request's filter on the accounts' entries under the base DN.
+// JSON file, answers a simple bind by checking the account's password (an empty password is an
+// unauthenticated bind, which it accepts) and a search by evaluating the request's filter on the
+// accounts' entries under the base DN.
 // Usage: node server.js <port, 0 for a free one> <accounts.json>; it prints the port it took.
 // accounts.json: { "baseDN": "dc=...", "accounts": [ { "bindName", "password", "attributes": {} } ] }
 const fs = require('fs');
@@ -23,7 +24,9 @@ const server = ldap.createServer({ strictDN: false });
 server.bind('', (req, res, next) => {
   const name = req.dn.toString();
   const account = accounts.find((a) => a.bindName === name);
-  if (!account || account.password !== req.credentials) {
+  // A simple bind with an empty password is an unauthenticated bind (RFC 4513 5.1.2), which the
+  // directory accepts, as Active Directory does, without checking the name.
+  if (req.credentials !== '' && (!account || account.password !== req.credentials)) {
     return next(new ldap.InvalidCredentialsError());
   }
   res.end();

@@ -1,6 +1,8 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Xml.Linq;
 using iDeal.Api.Common.DTO;
 
 namespace iDeal.Api.Tests;
@@ -31,6 +33,36 @@ public class AuthenticationTests
 
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         Assert.Contains("Invalid login id or password.", await response.Content.ReadAsStringAsync());
+
+        factory.WriteRows("User", new XElement("Row", new XAttribute("UserId", 1), new XAttribute("LoginId", "maker"), new XAttribute("Password", ""), new XAttribute("Status", "1")));
+        var emptyPassword = await factory.CreateClient().PostAsJsonAsync("api/Authentication/login", new { loginId = "maker", password = "" });
+        Assert.Equal(HttpStatusCode.Unauthorized, emptyPassword.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_bad_bearer_token_is_answered_once_and_only_where_a_token_is_needed()
+    {
+        using var factory = new ApiFactory();
+        var client = factory.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "not-a-token");
+
+        var login = await client.PostAsJsonAsync("api/Authentication/login", new { loginId = "admin", password = "Admin@123" });
+        var departments = await client.GetAsync("api/Department/getAll");
+
+        Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, departments.StatusCode);
+        Assert.Equal("{\"statusCode\":401,\"message\":\"Authentication failed: Token is invalid or expired\"}", await departments.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Sign_ins_at_the_same_time_get_their_own_activity_records()
+    {
+        using var factory = new ApiFactory();
+        var client = factory.CreateClient();
+
+        await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => factory.LoginAsync(client)));
+
+        Assert.Equal(8, factory.ReadRows("UserActivity").Select(a => a.Attribute("Id")!.Value).Distinct().Count());
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using iDeal.Api.Common.Exceptions;
 using iDeal.Api.Common.Utils;
 using iDeal.Api.Data.Access;
@@ -28,7 +29,7 @@ public class CommonRuleTests
     }
 
     [Fact]
-    public async Task XmlContext_reads_back_each_property_type_it_wrote()
+    public async Task XmlContext_reads_back_and_updates_what_it_wrote()
     {
         using var factory = new ApiFactory();
         var activities = new XmlContext<UserActivity>(Log.Logger, factory.DatabasePath + "XML_Test.xml");
@@ -44,6 +45,23 @@ public class CommonRuleTests
         Assert.True(request!.IsApproved);
         Assert.Equal("bob", request.LoginId);
         await Assert.ThrowsAsync<ItemNotFoundException>(() => requests.GetByIdAsync(4, "Id"));
+
+        request.LoginId = "carol";
+        Assert.True(await requests.UpdateAsync(request, "id"));
+        Assert.Equal("carol", (await requests.GetByIdAsync(3, "Id"))!.LoginId);
+    }
+
+    [Fact]
+    public void An_exported_private_key_is_imported_back_only_under_the_configured_password()
+    {
+        using var factory = new ApiFactory(new() { ["RsaKeyPassword"] = "first-key-password" });
+        string exported = new RsaEncryption(Log.Logger, factory.Configuration).ExportPrivateKey();
+        var same = new RsaEncryption(Log.Logger, factory.Configuration);
+        factory.Settings["RsaKeyPassword"] = "second-key-password";
+        var other = new RsaEncryption(Log.Logger, factory.Configuration);
+
+        same.ImportEncryptedPrivateKey(exported);
+        Assert.ThrowsAny<CryptographicException>(() => other.ImportEncryptedPrivateKey(exported));
     }
 
     [Fact]

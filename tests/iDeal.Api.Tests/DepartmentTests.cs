@@ -81,6 +81,34 @@ public class DepartmentTests
     }
 
     [Fact]
+    public async Task Inserts_at_the_same_time_get_their_own_ids()
+    {
+        using var factory = new ApiFactory();
+        var client = await factory.SignedInClientAsync();
+
+        await Task.WhenAll(Enumerable.Range(1, 8).Select(i =>
+            client.PostAsJsonAsync("api/Department/insert", new DepartmentDto { Name = "Dept" + i, Status = "1", EmailId = "", Forms = "", NXForms = "" })));
+
+        Assert.Equal(Enumerable.Range(1, 8), factory.ReadRows("Dept").Select(d => (int)d.Attribute("DeptId")!).Order());
+        Assert.Equal(Enumerable.Range(1, 8), factory.ReadRows("AuditLog").Select(a => (int)a.Attribute("Id")!).Order());
+    }
+
+    [Fact]
+    public async Task A_stored_row_that_cannot_be_read_is_an_error_not_an_empty_store()
+    {
+        using var factory = new ApiFactory();
+        factory.WriteRows("Dept", Dept(1, "Finance", "1"), new XElement("Row", new XAttribute("DeptId", ""), new XAttribute("Name", "Draft")));
+        var client = await factory.SignedInClientAsync();
+
+        var all = await client.GetAsync("api/Department/getAll");
+        var insert = await client.PostAsJsonAsync("api/Department/insert", new DepartmentDto { Name = "Risk", Status = "1", EmailId = "", Forms = "", NXForms = "" });
+
+        Assert.Equal(HttpStatusCode.InternalServerError, all.StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, insert.StatusCode);
+        Assert.Equal(2, factory.ReadRows("Dept").Count);
+    }
+
+    [Fact]
     public async Task Taken_names_give_409_and_unknown_ids_404()
     {
         using var factory = new ApiFactory();

@@ -25,13 +25,14 @@ public class SignInOptionTests
     }
 
     [Fact]
-    public async Task Ldap_refuses_a_wrong_password_and_a_login_id_missing_from_the_store()
+    public async Task Ldap_refuses_a_wrong_or_empty_password_and_a_login_id_missing_from_the_store()
     {
         using var ldap = new LdapStub(("admin", "Directory@123", "admin"), ("ghost", "Ghost@123", "ghost"));
         using var factory = new ApiFactory(ldap.Settings());
 
         Assert.Equal(HttpStatusCode.Unauthorized, await Login(factory, "admin", "Admin@123"));
         Assert.Equal(HttpStatusCode.Unauthorized, await Login(factory, "ghost", "Ghost@123"));
+        Assert.Equal(HttpStatusCode.Unauthorized, await Login(factory, "admin", ""));
     }
 
     [Fact]

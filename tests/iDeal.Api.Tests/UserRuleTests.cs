@@ -36,6 +36,7 @@ public class UserRuleTests
     [InlineData(" ", 1, false)]
     [InlineData("0", 1, false)]
     [InlineData("alice.martin@bank.co", 5, true)]
+    [InlineData("alice@mail2.bank.technology", 5, true)]
     [InlineData("alice@bank", 5, false)]
     [InlineData("Strong@12", 9, true)]
     [InlineData("weak@1234", 9, false)]
@@ -89,7 +90,7 @@ public class UserRuleTests
     }
 
     [Fact]
-    public async Task Activity_records_hold_passwords_only_encrypted()
+    public async Task Activity_records_hold_password_changes_without_the_passwords()
     {
         using var factory = new ApiFactory();
         var client = await factory.SignedInClientAsync();
@@ -106,7 +107,7 @@ public class UserRuleTests
         Assert.DoesNotContain("Admin@123", log);
         Assert.DoesNotContain("Changed@123", log);
         Assert.DoesNotContain("Forgot@123", log);
-        Assert.Contains($"Password|{AesEncryption.Encrypt("Changed@123")}|{AesEncryption.Encrypt("Forgot@123")}", details);
-        Assert.Equal("Changed@123", AesEncryption.Decrypt(details.Last().Split('|')[1]));
+        Assert.DoesNotContain(AesEncryption.Encrypt("Changed@123"), log);
+        Assert.Equal(new[] { "Password|******|******", "Password|******|******" }, details.Skip(1));
     }
 }

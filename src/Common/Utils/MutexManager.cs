@@ -62,6 +62,7 @@ namespace iDeal.Api.Common.Utils
                 {
                     return mutex;
                 }
+                mutex.Close();
             }
             catch (UnauthorizedAccessException ex)
             {

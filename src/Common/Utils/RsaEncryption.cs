@@ -17,7 +17,7 @@ namespace iDeal.Api.Common.Utils
         private readonly ILogger _logger;
         private readonly int _keySize = 3072;
         private readonly int _iteration = 10000;
-        private readonly string _rsaKeyPwd = "YOUR_RSA_KEY_PASSWORD";
+        private readonly string _rsaKeyPwd;
 
         /// <summary>  
         /// Constructor
@@ -26,6 +26,7 @@ namespace iDeal.Api.Common.Utils
         {
             _configuration = configuration;
             _logger = logger.ForContext<RsaEncryption>();
+            _rsaKeyPwd = configuration["RsaKeyPassword"] ?? string.Empty;
             _rsa = RSA.Create(_keySize);
             LoadKeysFromXml();
         }
@@ -61,6 +62,7 @@ namespace iDeal.Api.Common.Utils
             catch (Exception ex)
             {
                 _logger.Error("Error:{Ex} ", ex.Message);
+                throw;
             }
         }
 
@@ -109,7 +111,7 @@ namespace iDeal.Api.Common.Utils
 
         public void ImportEncryptedPrivateKey(string encryptedKey)
         {
-            _rsa.ImportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), Encoding.UTF8.GetBytes(encryptedKey), out int bytesRead);
+            _rsa.ImportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), Convert.FromBase64String(encryptedKey), out int bytesRead);
         }
 
         /// <summary>  

@@ -13,6 +13,8 @@ namespace iDeal.Api.Common.Utils
         private readonly IDataContext<User> _usercontext;
         private readonly IDataContext<UserActivity> _useractivitycontext;
         private IUserService _userService;
+        // Records are written one at a time, as each takes the id after the highest one stored.
+        private static readonly SemaphoreSlim _writeLock = new(1, 1);
 
         public UserActivityModel(Serilog.ILogger logger, Microsoft.Extensions.Configuration.IConfiguration configuration)
         {
@@ -25,6 +27,7 @@ namespace iDeal.Api.Common.Utils
         public async Task<bool> UserLoginLog(UserAuthenticationDto user)
         {
             var actionDetailsString = ActionDetail.InsertObject(user);
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -44,6 +47,7 @@ namespace iDeal.Api.Common.Utils
         public async Task<bool> AddUserLog(User userEntity, string paramLoginId)
         {
             var actionDetailsString = ActionDetail.InsertObject(userEntity);
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -64,6 +68,7 @@ namespace iDeal.Api.Common.Utils
         {
             var actionDetails = new ActionDetail("Status", oldStatus, "2");
             var actionDetailsString = actionDetails.ToString();
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -83,6 +88,7 @@ namespace iDeal.Api.Common.Utils
         public async Task<bool> UpdateUserLog(User oldUser, User existingUser, string paramLoginId)
         {
             var actionDetailsString = ActionDetail.CompareObjects(oldUser, existingUser);
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -102,11 +108,9 @@ namespace iDeal.Api.Common.Utils
         public async Task<bool> UpdatePasswordLog(string decryptedPassword, string decryptedNewPassword, string loginId, User user)
         {
 
-            var encryptedpassword = AesEncryption.Encrypt(decryptedPassword);
-            var encryptednewpassword = AesEncryption.Encrypt(decryptedNewPassword);
-
-            var actionDetails = new ActionDetail("Password", encryptedpassword, encryptednewpassword);
+            var actionDetails = new ActionDetail("Password", ActionDetail.HiddenValue, ActionDetail.HiddenValue);
             var actionDetailsString = actionDetails.ToString();
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -126,12 +130,9 @@ namespace iDeal.Api.Common.Utils
         public async Task<bool> ForgotPasswordLog(string decryptedNewPassword, string loginId, User oldUser)
         {
 
-            var encryptedpassword = AesEncryption.Encrypt(oldUser.Password);
-            var encryptednewpassword = AesEncryption.Encrypt(decryptedNewPassword);
-
-
-            var actionDetails = new ActionDetail("Password", encryptedpassword, encryptednewpassword);
+            var actionDetails = new ActionDetail("Password", ActionDetail.HiddenValue, ActionDetail.HiddenValue);
             var actionDetailsString = actionDetails.ToString();
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -151,12 +152,9 @@ namespace iDeal.Api.Common.Utils
         public async Task<bool> UpdatePasswordNewLog(UpdatePasswordDto updatePasswordDto, string loginId, User user)
         {
 
-            var encryptedpassword = AesEncryption.Encrypt(updatePasswordDto.Password);
-            var encryptednewpassword = AesEncryption.Encrypt(updatePasswordDto.NewPassword);
-
-
-            var actionDetails = new ActionDetail("Password", encryptedpassword, encryptednewpassword);
+            var actionDetails = new ActionDetail("Password", ActionDetail.HiddenValue, ActionDetail.HiddenValue);
             var actionDetailsString = actionDetails.ToString();
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -175,6 +173,7 @@ namespace iDeal.Api.Common.Utils
 
         public async Task<bool> AddResetRequestLog(string loginId)
         {
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -194,11 +193,9 @@ namespace iDeal.Api.Common.Utils
         public async Task<bool> ResetPasswordLog(string AdminloginId, string loginId, string randomPassword, User oldUser)
         {
 
-            var encryptedpassword = AesEncryption.Encrypt(oldUser.Password);
-            var encryptedRandomPassword = AesEncryption.Encrypt(randomPassword);
-
-            var actionDetailsa = new ActionDetail("Password", encryptedpassword, encryptedRandomPassword);
+            var actionDetailsa = new ActionDetail("Password", ActionDetail.HiddenValue, ActionDetail.HiddenValue);
             var actionDetailsString = actionDetailsa.ToString();
+            using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
             var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
             var newUserActivityId = maxId + 1;
@@ -218,6 +215,11 @@ namespace iDeal.Api.Common.Utils
 
     public class ActionDetail
     {
+        /// <summary>
+        /// Stands for a password in a record: a change is recorded, never the password itself.
+        /// </summary>
+        public const string HiddenValue = "******";
+
         public string FieldName { get; set; }
         public string OldValue { get; set; }
         public string NewValue { get; set; }
@@ -249,9 +251,9 @@ namespace iDeal.Api.Common.Utils
                 {
                     if (IsPasswordProperty(prop))
                     {
-                        // Password changes are recorded encrypted, as in the password logs
-                        oldValue = oldValue == null ? null : AesEncryption.Encrypt(oldValue);
-                        newValue = newValue == null ? null : AesEncryption.Encrypt(newValue);
+                        // Password changes are recorded without their values, as in the password logs
+                        oldValue = oldValue == null ? null : HiddenValue;
+                        newValue = newValue == null ? null : HiddenValue;
                     }
 
                     details.Add($"{prop.Name}|{oldValue ?? "null"}|{newValue ?? "null"}");

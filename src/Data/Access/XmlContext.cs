@@ -138,7 +138,9 @@ public class XmlContext<T> : IDataContext<T> where T : class
         }
         catch (Exception ex)
         {
+            // Passed on, so that a failed read is never taken for an empty store.
             _logger.Error(ex, "Error while parsing the XML file = {FileName}", _fileName);
+            throw;
         }
 
         return items;
@@ -147,7 +149,7 @@ public class XmlContext<T> : IDataContext<T> where T : class
     public async Task<T?> GetByIdAsync(int id, string idName)
     {
         var items = await GetAllAsync();
-        // An empty list, which includes a failed read, is reported as item not found.
+        // An empty list is reported as item not found.
         if (items == null || items.Count == 0)
         {
             throw new ItemNotFoundException("EXCP_ITEM_NOT_FOUND");
@@ -457,7 +459,7 @@ public class XmlContext<T> : IDataContext<T> where T : class
             var itemUpdated = false;
             foreach (var rowElement in doc)
             {
-                var currentElementValue = rowElement.Attribute(idName)?.Value;
+                var currentElementValue = rowElement.Attribute(idPropInfo!.Name)?.Value;
                 // The id is compared as ordinal, case-sensitive text.
                 if (string.IsNullOrEmpty(currentElementValue) || !currentElementValue.Equals(idPropInfoValue))
                 {
