@@ -76,4 +76,30 @@ public class StoreTests
         string connectionString = ApiFactory.CreateSqliteDatabase(factory.RepositoryPath);
         await StoreRules(new SqliteContext<Dept>(Log.Logger, connectionString), new SqliteContext<ResetPassReq>(Log.Logger, connectionString));
     }
+
+    public class Reading
+    {
+        public int Id { get; set; }
+        public int? Count { get; set; }
+    }
+
+    [Fact]
+    public async Task Sqlite_store_reads_nullable_values()
+    {
+        using var factory = new ApiFactory();
+        string connectionString = ApiFactory.CreateSqliteDatabase(factory.RepositoryPath);
+        using (var connection = new System.Data.SQLite.SQLiteConnection(connectionString))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE [Reading] (Id INTEGER, Count INTEGER)";
+            command.ExecuteNonQuery();
+        }
+        var readings = new SqliteContext<Reading>(Log.Logger, connectionString);
+        await readings.AppendAsync(new Reading { Id = 1, Count = 5 });
+        await readings.AppendAsync(new Reading { Id = 2, Count = null });
+
+        Assert.Equal(new int?[] { 5, null }, (await readings.GetAllAsync()).Select(r => r.Count));
+        Assert.Equal(5, (await readings.GetByIdAsync(1, "Id")).Count);
+    }
 }

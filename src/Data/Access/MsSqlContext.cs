@@ -83,7 +83,7 @@ namespace iDeal.Api.Data.Access
                                     // A non-null value must convert to the property type through
                                     // Convert.ChangeType. A failure here is not a SqlException, so
                                     // it passes the catch below and reaches the caller unchanged.
-                                    var convertedValue = Convert.ChangeType(value, prop.PropertyType);
+                                    var convertedValue = Convert.ChangeType(value, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                                     _logger.Debug("Setting property {PropertyName} to {Value}.", prop.Name, convertedValue);
                                     prop.SetValue(item, convertedValue);
                                 }
@@ -127,7 +127,7 @@ namespace iDeal.Api.Data.Access
                     {
 
                         command.Parameters.Add(new SqlParameter("@Id", id));
-                        var reader = await command.ExecuteReaderAsync();
+                        using var reader = await command.ExecuteReaderAsync();
 
                         _logger.Debug("Query executed successfully for {EntityType} with Id: {Id}.", typeof(T).Name, id);
 
@@ -152,7 +152,7 @@ namespace iDeal.Api.Data.Access
                                 }
                                 else
                                 {
-                                    var convertedValue = Convert.ChangeType(value, prop.PropertyType);
+                                    var convertedValue = Convert.ChangeType(value, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                                     prop.SetValue(item, convertedValue);
                                 }
                             }
@@ -197,7 +197,7 @@ namespace iDeal.Api.Data.Access
                     using (var command = new SqlCommand(query, connection))
                     {
                         command.Parameters.Add(new SqlParameter("@Value", value));
-                        var reader = await command.ExecuteReaderAsync();
+                        using var reader = await command.ExecuteReaderAsync();
 
                         while (await reader.ReadAsync())
                         {
@@ -220,7 +220,7 @@ namespace iDeal.Api.Data.Access
                                 }
                                 else
                                 {
-                                    val = Convert.ChangeType(val, prop.PropertyType);
+                                    val = Convert.ChangeType(val, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                                     prop.SetValue(item, val);
                                 }
                             }
@@ -272,7 +272,7 @@ namespace iDeal.Api.Data.Access
                             command.Parameters.Add(new SqlParameter($"@p{parameterIndex++}", attribute.Value));
                         }
 
-                        var reader = await command.ExecuteReaderAsync();
+                        using var reader = await command.ExecuteReaderAsync();
 
                         while (await reader.ReadAsync())
                         {
@@ -295,7 +295,7 @@ namespace iDeal.Api.Data.Access
                                 }
                                 else
                                 {
-                                    val = Convert.ChangeType(val, prop.PropertyType);
+                                    val = Convert.ChangeType(val, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                                     prop.SetValue(item, val);
                                 }
                             }
@@ -344,10 +344,10 @@ namespace iDeal.Api.Data.Access
                             }
                             else if (prop.PropertyType == typeof(bool))
                             {
-                                // Written as the character '1' or '0' to match the read side,
-                                // which compares against "1". Only properties declared as bool
+                                // Written as the text "1" or "0" (SqlClient has no mapping for a
+                                // char) to match the read side, which compares against "1". Only properties declared as bool
                                 // take this path.
-                                command.Parameters.Add(new SqlParameter($"@{prop.Name}", (bool)value ? '1' : '0'));
+                                command.Parameters.Add(new SqlParameter($"@{prop.Name}", (bool)value ? "1" : "0"));
                             }
                             else
                             {
@@ -402,7 +402,7 @@ namespace iDeal.Api.Data.Access
                                 }
                                 else if (prop.PropertyType == typeof(bool))
                                 {
-                                    command.Parameters.Add(new SqlParameter($"@{prop.Name}", (bool)value ? '1' : '0'));
+                                    command.Parameters.Add(new SqlParameter($"@{prop.Name}", (bool)value ? "1" : "0"));
                                 }
                                 else
                                 {
@@ -475,7 +475,7 @@ namespace iDeal.Api.Data.Access
                                 }
                                 else if (prop.PropertyType == typeof(bool))
                                 {
-                                    insertCommand.Parameters.Add(new SqlParameter($"@{prop.Name}", (bool)value ? '1' : '0'));
+                                    insertCommand.Parameters.Add(new SqlParameter($"@{prop.Name}", (bool)value ? "1" : "0"));
                                 }
                                 else
                                 {
@@ -537,7 +537,7 @@ namespace iDeal.Api.Data.Access
                                 }
                                 else if (prop.PropertyType == typeof(bool))
                                 {
-                                    command.Parameters.Add(new SqlParameter($"@{prop.Name}", (bool)value ? '1' : '0'));
+                                    command.Parameters.Add(new SqlParameter($"@{prop.Name}", (bool)value ? "1" : "0"));
                                 }
                                 else
                                 {

@@ -102,7 +102,7 @@ namespace iDeal.Api.Data.Access
                                 // such as a value too large for int, throws InvalidCastException
                                 // or OverflowException, and the OracleException catch does not
                                 // wrap either.
-                                value = Convert.ChangeType(value, property.PropertyType);
+                                value = Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                                 _logger.Debug("Setting property {PropertyName} with value: {Value}", property.Name, value);
                                 property.SetValue(item, value);
                             }
@@ -153,7 +153,7 @@ namespace iDeal.Api.Data.Access
                     using (var command = new OracleCommand(query, connection))
                     {
                         command.Parameters.Add(new OracleParameter(":Id", id));
-                        var reader = await command.ExecuteReaderAsync();
+                        using var reader = await command.ExecuteReaderAsync();
                         if (await reader.ReadAsync())
                         {
                             foreach (var property in typeof(T).GetProperties())
@@ -175,7 +175,7 @@ namespace iDeal.Api.Data.Access
                                     }
                                     continue;
                                 }
-                                value = Convert.ChangeType(value, property.PropertyType);
+                                value = Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                                 _logger.Debug("Setting property {PropertyName} with value: {Value}", property.Name, value);
                                 property.SetValue(item, value);
                             }
@@ -238,7 +238,7 @@ namespace iDeal.Api.Data.Access
                     using (var command = new OracleCommand(query, connection))
                     {
                         command.Parameters.Add(new OracleParameter(":Value", value));
-                        var reader = await command.ExecuteReaderAsync();
+                        using var reader = await command.ExecuteReaderAsync();
                         while (await reader.ReadAsync())
                         {
                             var item = Activator.CreateInstance<T>();
@@ -261,7 +261,7 @@ namespace iDeal.Api.Data.Access
                                     }
                                     continue;
                                 }
-                                rValue = Convert.ChangeType(rValue, property.PropertyType);
+                                rValue = Convert.ChangeType(rValue, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                                 _logger.Debug("Setting property {PropertyName} with value: {Value}", property.Name, rValue);
                                 property.SetValue(item, rValue);
                             }
@@ -323,7 +323,7 @@ namespace iDeal.Api.Data.Access
                             _logger.Debug("Added parameter for {AttributeName} with Value: {Value}", attribute.Key, attribute.Value);
                         }
 
-                        var reader = await command.ExecuteReaderAsync();
+                        using var reader = await command.ExecuteReaderAsync();
                         while (await reader.ReadAsync())
                         {
                             var item = Activator.CreateInstance<T>();
@@ -346,7 +346,7 @@ namespace iDeal.Api.Data.Access
                                     }
                                     continue;
                                 }
-                                value = Convert.ChangeType(value, property.PropertyType);
+                                value = Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
                                 _logger.Debug("Setting property {PropertyName} with value: {Value}", property.Name, value);
                                 property.SetValue(item, value);
                             }

@@ -92,10 +92,10 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                                 else
                                 {
                                     // The column value is converted to the property's declared
-                                    // type before it is assigned. For example, SQLite returns
+                                    // type (int for int?) before it is assigned. For example, SQLite returns
                                     // integers as Int64, so an int property gets
                                     // Convert.ChangeType(5L, typeof(int)) = 5.
-                                    var newValue = Convert.ChangeType(value, prop.PropertyType);
+                                    var newValue = Convert.ChangeType(value, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                                     _logger.Debug("Setting property {PropertyName} to {Value}.", prop.Name, newValue);
                                     prop.SetValue(item, newValue);
                                 }
@@ -192,7 +192,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                                 // Convert to the property type
                                 else
                                 {
-                                    value = Convert.ChangeType(value, prop.PropertyType);
+                                    value = Convert.ChangeType(value, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                                     _logger.Debug("Setting property {PropertyName} to {Value}.", prop.Name, value);
                                     prop.SetValue(item, value);
                                 }
@@ -298,7 +298,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                                 // Convert into the property type
                                 else
                                 {
-                                    propValue = Convert.ChangeType(propValue, prop.PropertyType);
+                                    propValue = Convert.ChangeType(propValue, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                                     _logger.Debug("Setting property {PropertyName} to {Value}.", prop.Name, propValue);
                                     prop.SetValue(item, propValue);
                                 }
@@ -352,7 +352,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
 
                 // Build a dynamic parameterized query for multiple attributes
                 string whereClause = string.Join(" AND ", attributes.Keys.Select(key => $"{key} = @{key}"));
-                string query = $"SELECT * FROM {typeof(T).Name} WHERE {whereClause}";
+                string query = $"SELECT * FROM [{typeof(T).Name}] WHERE {whereClause}";
 
                 _logger.Debug("Executing query: {Query} with parameters {@Attributes}", query, attributes);
 
@@ -397,7 +397,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                                 // Convert into the property type
                                 else
                                 {
-                                    value = Convert.ChangeType(value, prop.PropertyType);
+                                    value = Convert.ChangeType(value, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                                     _logger.Debug("Setting property {PropertyName} to {Value}.", prop.Name, value);
                                     prop.SetValue(item, value);
                                 }
@@ -440,7 +440,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                 // the order of the two property lists does not have to line up.
                 var columns = string.Join(", ", typeof(T).GetProperties().Select(p => p.Name));
                 var parameters = string.Join(", ", typeof(T).GetProperties().Select(p => "@" + p.Name));
-                var query = $"INSERT INTO {typeof(T).Name} ({columns}) VALUES ({parameters})";
+                var query = $"INSERT INTO [{typeof(T).Name}] ({columns}) VALUES ({parameters})";
 
                 using (var command = connection.CreateCommand())
                 {
@@ -514,7 +514,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
 
                     var columns = string.Join(", ", typeof(T).GetProperties().Select(p => p.Name));
                     var parameters = string.Join(", ", typeof(T).GetProperties().Select(p => "@" + p.Name));
-                    var query = $"INSERT INTO {typeof(T).Name} ({columns}) VALUES ({parameters})";
+                    var query = $"INSERT INTO [{typeof(T).Name}] ({columns}) VALUES ({parameters})";
 
                     using (var command = connection.CreateCommand())
                     {
@@ -609,7 +609,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                     _logger.Debug("Transaction started for bulk insert.");
 
                     // Delete all existing rows
-                    var deleteQuery = $"DELETE FROM {typeof(T).Name}";
+                    var deleteQuery = $"DELETE FROM [{typeof(T).Name}]";
                     using (var deleteCommand = connection.CreateCommand())
                     {
                         deleteCommand.CommandText = deleteQuery;
@@ -620,7 +620,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                     // Prepare the SQL insert command once
                     var columns = string.Join(", ", typeof(T).GetProperties().Select(p => p.Name));
                     var parameters = string.Join(", ", typeof(T).GetProperties().Select(p => "@" + p.Name));
-                    var insertQuery = $"INSERT INTO {typeof(T).Name} ({columns}) VALUES ({parameters})";
+                    var insertQuery = $"INSERT INTO [{typeof(T).Name}] ({columns}) VALUES ({parameters})";
 
                     using (var insertCommand = connection.CreateCommand())
                     {
@@ -653,10 +653,10 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                                 // Handle boolean properties
                                 else if (prop.PropertyType == typeof(bool))
                                 {
-                                    // Flags are bound here as the integers 1 and 0, while the
-                                    // other write methods bind the characters '1' and '0'.
-                                    var intValue = (bool)value ? 1 : 0;
-                                    parameter.Value = intValue;
+                                    // Flags are bound as the texts "1" and "0", as in the
+                                    // other write methods.
+                                    var charValue = (bool)value ? "1" : "0";
+                                    parameter.Value = charValue;
                                 }
                                 else
                                 {
@@ -717,7 +717,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
                     .Where(p => p != idProperty) // Exclude the key from update
                     .Select(p => $"{p.Name} = @{p.Name}"));
 
-                var query = $"UPDATE {typeof(T).Name} SET {setClause} WHERE {idProperty.Name} = @Id";
+                var query = $"UPDATE [{typeof(T).Name}] SET {setClause} WHERE {idProperty.Name} = @Id";
 
                 using (var command = connection.CreateCommand())
                 {
@@ -804,7 +804,7 @@ public class SqliteContext<T> : IDataContext<T> where T : class
 
                 // Every row whose column equals the value is removed, not just one. The result is
                 // true when at least one row went.
-                var query = $"DELETE FROM {typeof(T).Name} WHERE {attributeName} = @{attributeName}";
+                var query = $"DELETE FROM [{typeof(T).Name}] WHERE {attributeName} = @{attributeName}";
 
                 using (var command = connection.CreateCommand())
                 {
