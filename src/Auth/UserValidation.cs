@@ -1,7 +1,6 @@
 using iDeal.Api.Common.DTO;
 using iDeal.Api.Common.Exceptions;
 using iDeal.Api.Data.Entity;
-using iDeal.Api.Services;
 using iDeal.Api.Services.Contracts;
 using System;
 using System.Security.Cryptography;

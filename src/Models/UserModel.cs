@@ -666,7 +666,7 @@ namespace iDeal.Api.Models
                 var valueStr = propInfo.GetValue(decryptedUser)?.ToString();
                 var errorMsg = rule.ErrorMsg ?? "Validation failed";
 
-                _logger.Debug("Validating property: {Property}. Value: {Value}", propName, propInfo.Name == nameof(User.Password) ? "******" : valueStr);
+                _logger.Debug("Validating property: {Property}. Value: {Value}", propName, propInfo.Name == nameof(User.Password) ? ActionDetail.HiddenValue : valueStr);
 
                 var isValid = ValidateDataModel.Validate(
                     valueStr!,
@@ -718,7 +718,7 @@ namespace iDeal.Api.Models
                 {
                     var errorMsg = rule.ErrorMsg ?? "Validation failed";
 
-                    _logger.Debug("Validating property: {Property}. Value: {Value}", propName, propInfo.Name == nameof(User.Password) ? "******" : valueStr);
+                    _logger.Debug("Validating property: {Property}. Value: {Value}", propName, propInfo.Name == nameof(User.Password) ? ActionDetail.HiddenValue : valueStr);
 
                     var isValid = ValidateDataModel.Validate(
                         valueStr,
