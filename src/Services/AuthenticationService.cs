@@ -8,7 +8,9 @@ using iDeal.Api.Common.Enums;
 using iDeal.Api.Common.Exceptions;
 using iDeal.Api.Data.Entity;
 using iDeal.Api.Services.Contracts;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using Serilog;
 
@@ -23,13 +25,15 @@ public class AuthenticationService : IAuthenticationService
     private readonly ILogger _logger;
     private readonly IConfiguration _configuration;
     private readonly IUserService _userService;
+    private readonly IOptionsMonitor<JwtBearerOptions> _jwtBearerOptions;
     private User? _user;
 
-    public AuthenticationService(ILogger logger, IConfiguration configuration, IServiceManager serviceManager)
+    public AuthenticationService(ILogger logger, IConfiguration configuration, IServiceManager serviceManager, IOptionsMonitor<JwtBearerOptions> jwtBearerOptions)
     {
         _logger = logger.ForContext<AuthenticationService>();
         _configuration = configuration;
         _userService = serviceManager.UserService;
+        _jwtBearerOptions = jwtBearerOptions;
     }
 
     public async Task<bool> ValidateUser(UserAuthenticationDto userAuthDto)
@@ -97,22 +101,13 @@ public class AuthenticationService : IAuthenticationService
     }
 
     /// <summary>
-    /// The signature, issuer and audience are checked; the lifetime is not, since the access
-    /// token may have expired.
+    /// The bearer scheme's own checks (signature, issuer and audience) apply; the lifetime is not
+    /// checked, since the access token may have expired.
     /// </summary>
     private ClaimsPrincipal GetPrincipalFromExpiredToken(string token)
     {
-        var jwtSettings = _configuration.GetSection("JwtSettings");
-        var validationParameters = new TokenValidationParameters
-        {
-            ValidateIssuer = true,
-            ValidateAudience = true,
-            ValidateLifetime = false,
-            ValidateIssuerSigningKey = true,
-            ValidIssuer = jwtSettings["ValidIssuer"],
-            ValidAudience = jwtSettings["ValidAudience"],
-            IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtSettings["SecretKey"] ?? string.Empty))
-        };
+        var validationParameters = _jwtBearerOptions.Get(JwtBearerDefaults.AuthenticationScheme).TokenValidationParameters.Clone();
+        validationParameters.ValidateLifetime = false;
 
         try
         {
