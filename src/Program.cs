@@ -1,5 +1,5 @@
 using iDeal.Api;
-using iDeal.Api.Extenstions;
+using iDeal.Api.Extensions;
 using iDeal.Api.Services;
 using iDeal.Api.Services.Contracts;
 using Serilog;

@@ -12,7 +12,7 @@ using iDeal.Api.Models;
 using iDeal.Api.Services;
 using iDeal.Api.Services.Contracts;
 
-namespace iDeal.Api.Extenstions
+namespace iDeal.Api.Extensions
 {
     public static class ServiceExtensions
     {
