@@ -22,9 +22,9 @@ namespace iDeal.Api.Models
             _logger = logger.ForContext<RoleModel>();
         }
 
-        public async Task<IEnumerable<RoleDto>> GetRAllRolesAsync(IConfiguration configuration, IMapper mapper)
+        public async Task<IEnumerable<RoleDto>> GetAllRolesAsync(IConfiguration configuration, IMapper mapper)
         {
-            _logger.Debug("Inside GetRAllRolesAsync method:");
+            _logger.Debug("Inside GetAllRolesAsync method:");
 
             var dataContext = new DataContext<Role>(_logger, configuration);
             List<Role> roles = await dataContext.GetAllAsync();
@@ -32,7 +32,7 @@ namespace iDeal.Api.Models
             var filteredRoles = roles.Where(role => role.Status != "2").ToList();
             var roleDto = mapper.Map<IEnumerable<RoleDto>>(filteredRoles);
 
-            _logger.Debug("Exiting GetRAllRolesAsync method: Total Roles Retrieved: {RoleCount}", roleDto.Count());
+            _logger.Debug("Exiting GetAllRolesAsync method: Total Roles Retrieved: {RoleCount}", roleDto.Count());
             return roleDto;
         }
 

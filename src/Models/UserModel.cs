@@ -115,9 +115,9 @@ namespace iDeal.Api.Models
             _logger.Debug("Returning from GetResetRequestsAsync with {Count} ResetRequestDtos.", resetRequestDtos.Count());
             return resetRequestDtos;
         }
-        public async Task<bool> IsUserAlreadyExsists(IConfiguration configuration, string LoginId,int userId)
+        public async Task<bool> IsUserAlreadyExists(IConfiguration configuration, string LoginId,int userId)
         {
-            _logger.Debug("Inside IsUserAlreadyExsists method:  LoginId: {LoginId},UserId:{UserId}", LoginId, userId);
+            _logger.Debug("Inside IsUserAlreadyExists method:  LoginId: {LoginId},UserId:{UserId}", LoginId, userId);
 
             if (string.IsNullOrEmpty(LoginId))
             {
@@ -163,7 +163,7 @@ namespace iDeal.Api.Models
             var resourceHelper = new ResourceModel(language);
 
             _logger.Debug("Checking if user already exists for LoginId: {LoginId}", userEntity.LoginId);
-            var userExists = await IsUserAlreadyExsists(configuration, userEntity.LoginId, -1);
+            var userExists = await IsUserAlreadyExists(configuration, userEntity.LoginId, -1);
             if (userExists)
             {
                 _logger.Warning("User with LoginId: {LoginId} already exists. Insertion aborted.", userEntity.LoginId);

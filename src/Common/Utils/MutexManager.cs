@@ -16,11 +16,11 @@ namespace iDeal.Api.Common.Utils
         /// <summary>
         /// This is used to process file name prefix to make it processble for mutex object
         /// </summary>
-        private static string GetMutextId(string fileName)
+        private static string GetMutexId(string fileName)
         {
             if (fileName == null)
             {
-                _logger.Error($"GetMutextId(): fileName is null or empty.");
+                _logger.Error($"GetMutexId(): fileName is null or empty.");
                 throw new NullValueException("EXCP_FILNAME_NULL");
             }
 
@@ -45,9 +45,9 @@ namespace iDeal.Api.Common.Utils
 
             try
             {
-                string mutextId = GetMutextId(fileName);
+                string mutexId = GetMutexId(fileName);
 
-                var mutex = new Mutex(false, mutextId, out bool createdNew);
+                var mutex = new Mutex(false, mutexId, out bool createdNew);
                 bool wasAbandoned = false;
                 try
                 {

@@ -35,7 +35,7 @@ namespace WebiDEAL.Controllers
         public async Task<IActionResult> GetAll()
         {
             _logger.Debug("Entering API: GetAll");
-            var result = await new RoleModel(_logger).GetRAllRolesAsync(_configuration, _mapper);
+            var result = await new RoleModel(_logger).GetAllRolesAsync(_configuration, _mapper);
             _logger.Debug("Exiting API: GetAll - Roles: {@Roles}", result);
             return Ok(result);
         }
