@@ -63,7 +63,7 @@ public class LdapUserValidation : IUserValidation
     private bool LdapAuthenticateUser(string userName, string password, string ldapServer, string ldapBaseDn)
     {
         var ldapSection = _configuration.GetSection("LdapSettings");
-        bool val = false;
+        bool isAuthenticated = false;
         int protocolVersion = int.Parse(ldapSection["ProtocolVersion"] ?? "3");
         string authType = ldapSection["AuthType"] ?? "Negotiate";
 
@@ -85,7 +85,7 @@ public class LdapUserValidation : IUserValidation
 
             if (searchResponse.Entries.Count > 0)
             {
-                val = true;
+                isAuthenticated = true;
             }
         }
         catch (Exception ex)
@@ -93,13 +93,13 @@ public class LdapUserValidation : IUserValidation
             _logger.Error(ex, "LDAP authentication failed.");
         }
 
-        return val;
+        return isAuthenticated;
     }
 
     private bool LdapAuthenticateUserSsl(string userName, string password, string ldapServer, string ldapBaseDn)
     {
         var ldapSection = _configuration.GetSection("LdapSettings");
-        bool val = false;
+        bool isAuthenticated = false;
         int protocolVersion = int.Parse(ldapSection["ProtocolVersion"] ?? "3");
         string authType = ldapSection["AuthType"] ?? "Negotiate";
 
@@ -122,7 +122,7 @@ public class LdapUserValidation : IUserValidation
 
             if (searchResponse.Entries.Count > 0)
             {
-                val = true;
+                isAuthenticated = true;
             }
         }
         catch (Exception ex)
@@ -130,7 +130,7 @@ public class LdapUserValidation : IUserValidation
             _logger.Error(ex, "LDAP SSL authentication failed.");
         }
 
-        return val;
+        return isAuthenticated;
     }
 
     private LdapDirectoryIdentifier CreateLdapDirectoryIdentifier(string ldapServer, bool useSecureSocketLayer)

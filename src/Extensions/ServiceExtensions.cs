@@ -81,7 +81,7 @@ namespace iDeal.Api.Extensions
 
         public static void ConfigureRateLimitingOptions(this IServiceCollection services, IConfiguration configuration)
         {
-            var jwtSettings = configuration.GetSection("RateLimitSettings");
+            var rateLimitSettings = configuration.GetSection("RateLimitSettings");
             services.AddRateLimiter(opt =>
             {
                 opt.GlobalLimiter = PartitionedRateLimiter.Create<HttpContext, string>(context =>
@@ -90,8 +90,8 @@ namespace iDeal.Api.Extensions
                     partition => new FixedWindowRateLimiterOptions
                     {
                         AutoReplenishment = true,
-                        PermitLimit = Convert.ToInt32(jwtSettings["PermitLimit"] ?? "2"),
-                        QueueLimit = Convert.ToInt32(jwtSettings["QueueLimit"] ?? "0"),
+                        PermitLimit = Convert.ToInt32(rateLimitSettings["PermitLimit"] ?? "2"),
+                        QueueLimit = Convert.ToInt32(rateLimitSettings["QueueLimit"] ?? "0"),
                         QueueProcessingOrder = QueueProcessingOrder.OldestFirst,
                         Window = TimeSpan.FromMinutes(2)
                     }));

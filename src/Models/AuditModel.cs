@@ -24,14 +24,14 @@ public class AuditModel
         _logger.Debug("Inside GetAllLogsAsync method: ");
         
         var context = new DataContext<AuditLog>(_logger, configuration);
-        IEnumerable<AuditLogDto>? userMasterDtos;
-        List<AuditLog> lstMsts = await context.GetAllAsync();
+        IEnumerable<AuditLogDto>? auditLogDtos;
+        List<AuditLog> auditLogs = await context.GetAllAsync();
 
-        userMasterDtos = mapper.Map<IEnumerable<AuditLogDto>>(lstMsts);
+        auditLogDtos = mapper.Map<IEnumerable<AuditLogDto>>(auditLogs);
 
-        _logger.Debug("Exiting GetAllLogsAsync: returning {Count} AuditLogs", userMasterDtos.Count());
+        _logger.Debug("Exiting GetAllLogsAsync: returning {Count} AuditLogs", auditLogDtos.Count());
 
-        return userMasterDtos;
+        return auditLogDtos;
     }
 
     public async Task<IEnumerable<AuditLogDto>> GetLogByModule(string moduleName, IConfiguration configuration, IMapper mapper)
@@ -39,14 +39,14 @@ public class AuditModel
         _logger.Debug("Inside GetLogByModule moduleName={ModuleName},", moduleName);
         
         var context = new DataContext<AuditLog>(_logger, configuration);
-        IEnumerable<AuditLogDto>? userMasterDtos;
-        List<AuditLog> lstMsts = await context.GetByAttributeAsync("ModuleName", moduleName);
+        IEnumerable<AuditLogDto>? auditLogDtos;
+        List<AuditLog> auditLogs = await context.GetByAttributeAsync("ModuleName", moduleName);
 
-        userMasterDtos = mapper.Map<IEnumerable<AuditLogDto>>(lstMsts);
+        auditLogDtos = mapper.Map<IEnumerable<AuditLogDto>>(auditLogs);
 
-        _logger.Debug("Exiting GetAllLogsAsync: returning {Count} AuditLogs", userMasterDtos.Count());
+        _logger.Debug("Exiting GetAllLogsAsync: returning {Count} AuditLogs", auditLogDtos.Count());
 
-        return userMasterDtos;
+        return auditLogDtos;
     }
 
     public async Task<bool> InsertAudit(IConfiguration configuration, AuditLog auditLog)

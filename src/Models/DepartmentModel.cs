@@ -37,10 +37,10 @@ public class DepartmentModel
         
         var context = new DataContext<Dept>(_logger, configuration);
         IEnumerable<DepartmentDto>? deptDtos;
-        List<Dept> lstMsts = await context.GetAllAsync();
-        List<Dept> lstResult=lstMsts.Where(role => role.Status != "2").ToList();
+        List<Dept> departments = await context.GetAllAsync();
+        List<Dept> activeDepartments=departments.Where(dept => dept.Status != "2").ToList();
 
-        deptDtos = mapper.Map<IEnumerable<DepartmentDto>>(lstResult);
+        deptDtos = mapper.Map<IEnumerable<DepartmentDto>>(activeDepartments);
 
         _logger.Debug("Exiting GetAllDeptAsync: returning {DepartmentCount} departments", deptDtos.Count());
         

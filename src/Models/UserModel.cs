@@ -254,8 +254,8 @@ namespace iDeal.Api.Models
             _logger.Debug("Inside DeleteUserAsync method. , Language: {Language}, UserId: {UserId}, LoginId: {LoginId}", language, userId, loginId);
            
             var resourceHelper = new ResourceModel(language);
-            var dataConetxt = new DataContext<User>(_logger,configuration);
-            var user = await dataConetxt.GetByIdAsync(userId, "UserId");
+            var dataContext = new DataContext<User>(_logger,configuration);
+            var user = await dataContext.GetByIdAsync(userId, "UserId");
             if (user == null || user.Status == "2")
             {
                 _logger.Warning("User with ID: {UserId} not found or already marked as deleted.", userId);
@@ -512,7 +512,7 @@ namespace iDeal.Api.Models
             var allRequests = await resetContext.GetAllAsync();
 
             var newResetRequestId = allRequests.Any()
-            ? allRequests.Max(user => user.Id) + 1
+            ? allRequests.Max(req => req.Id) + 1
             : 1;
 
             var resetRequest = new ResetPassReq
@@ -568,8 +568,8 @@ namespace iDeal.Api.Models
 
             _logger.Debug("Generating a random password for LoginId: {LoginId}", resetDto.LoginId);
             var randomPassword = CreateRandomPassword(8);
-            var cs = new RsaEncryption(_logger, configuration);
-            var decryptedMixKey = System.Text.Encoding.UTF8.GetString(cs.Decrypt(Convert.FromBase64String(mixKey)));
+            var rsa = new RsaEncryption(_logger, configuration);
+            var decryptedMixKey = System.Text.Encoding.UTF8.GetString(rsa.Decrypt(Convert.FromBase64String(mixKey)));
             var encryptedPassword = MixEncryptDecrypt.EncryptAes(randomPassword, decryptedMixKey, configuration, _logger);
             if (randomPassword == user.Password ||
                 randomPassword == user.SecondPassword ||
@@ -620,17 +620,17 @@ namespace iDeal.Api.Models
         }
         private static string CreateRandomPassword(int length)
         {
-            const string lowercaseCharset = "0123456789";
-            const string alphanumericCharset = "ABCDEFGHJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz!@#$%^&*?_-";
+            const string digitCharset = "0123456789";
+            const string letterAndSymbolCharset = "ABCDEFGHJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz!@#$%^&*?_-";
             var passwordChars = new char[length - 1];
 
             for (var i = 0; i < length - 1; i++)
             {
-                passwordChars[i] = alphanumericCharset[RandomNumberGenerator.GetInt32(alphanumericCharset.Length)];
+                passwordChars[i] = letterAndSymbolCharset[RandomNumberGenerator.GetInt32(letterAndSymbolCharset.Length)];
             }
 
-            var lowercaseChar = lowercaseCharset[RandomNumberGenerator.GetInt32(lowercaseCharset.Length)];
-            var password = new string(passwordChars) + lowercaseChar;
+            var digitChar = digitCharset[RandomNumberGenerator.GetInt32(digitCharset.Length)];
+            var password = new string(passwordChars) + digitChar;
 
             return password;
         }

@@ -91,13 +91,13 @@ public class UserService : IUserService
     /// <summary>
     /// Recovers the client's passphrase from the mix key and AES-encrypts the fields with it.
     /// </summary>
-    public User EncryptUserData(User user, string passPhrase)
+    public User EncryptUserData(User user, string mixKey)
     {
         if (user == null)
         {
             throw new UserNotFoundException("EXCP_USER_NOT_FOUND");
         }
-        byte[] key = new RsaEncryption(_logger, _configuration).Decrypt(Convert.FromBase64String(passPhrase));
+        byte[] key = new RsaEncryption(_logger, _configuration).Decrypt(Convert.FromBase64String(mixKey));
         string aesKey = Encoding.UTF8.GetString(key);
         return ConvertFields(user, value => AesEncryption.Encrypt(value, aesKey));
     }

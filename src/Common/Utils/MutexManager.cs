@@ -48,17 +48,17 @@ namespace iDeal.Api.Common.Utils
                 string mutexId = GetMutexId(fileName);
 
                 var mutex = new Mutex(false, mutexId, out bool createdNew);
-                bool wasAbandoned = false;
+                bool acquired = false;
                 try
                 {
-                    wasAbandoned = mutex.WaitOne(waitTimeSeconds * 1000);
+                    acquired = mutex.WaitOne(waitTimeSeconds * 1000);
                 }
                 catch (AbandonedMutexException ex)
                 {
-                    wasAbandoned = true;
+                    acquired = true;
                     _logger.Warning(ex, "GetMutex(): AbandonedMutexException while creating mutex for file {0}", fileName);
                 }
-                if (wasAbandoned)
+                if (acquired)
                 {
                     return mutex;
                 }

@@ -96,8 +96,8 @@ namespace iDeal.Api.Common.Utils
                             PbeEncryptionAlgorithm.Aes256Cbc,
                             HashAlgorithmName.SHA256,
                             _iteration);
-            var pemPrivateKey = _rsa.ExportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), pbeParameters);
-            var privateKey = Convert.ToBase64String(pemPrivateKey);
+            var encryptedPrivateKey = _rsa.ExportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), pbeParameters);
+            var privateKey = Convert.ToBase64String(encryptedPrivateKey);
             return privateKey;
         }
 

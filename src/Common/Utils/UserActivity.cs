@@ -49,7 +49,7 @@ namespace iDeal.Api.Common.Utils
             var actionDetailsString = ActionDetail.InsertObject(userEntity);
             using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
-            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
+            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
             var userActivity = new UserActivity
             {
@@ -64,20 +64,20 @@ namespace iDeal.Api.Common.Utils
             return result;
         }
 
-        public async Task<bool> DeleteUserLog(User userExists, string oldStatus, string Paramloginid)
+        public async Task<bool> DeleteUserLog(User user, string oldStatus, string Paramloginid)
         {
             var actionDetails = new ActionDetail("Status", oldStatus, "2");
             var actionDetailsString = actionDetails.ToString();
             using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
-            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
+            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
             var userActivity = new UserActivity
             {
                 Id = newUserActivityId,
                 DTC = DateTime.UtcNow,
                 UpdatedBy = Paramloginid,
-                UpdatedFor = userExists.LoginId,
+                UpdatedFor = user.LoginId,
                 Details = actionDetailsString,
                 Extra1 = null
             };
@@ -90,7 +90,7 @@ namespace iDeal.Api.Common.Utils
             var actionDetailsString = ActionDetail.CompareObjects(oldUser, existingUser);
             using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
-            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
+            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
             var userActivity = new UserActivity
             {
@@ -134,7 +134,7 @@ namespace iDeal.Api.Common.Utils
             var actionDetailsString = actionDetails.ToString();
             using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
-            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
+            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
             var userActivity = new UserActivity
             {
@@ -175,7 +175,7 @@ namespace iDeal.Api.Common.Utils
         {
             using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
-            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
+            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
             var userActivity = new UserActivity
             {
@@ -193,11 +193,11 @@ namespace iDeal.Api.Common.Utils
         public async Task<bool> ResetPasswordLog(string AdminloginId, string loginId, string randomPassword, User oldUser)
         {
 
-            var actionDetailsa = new ActionDetail("Password", ActionDetail.HiddenValue, ActionDetail.HiddenValue);
-            var actionDetailsString = actionDetailsa.ToString();
+            var actionDetails = new ActionDetail("Password", ActionDetail.HiddenValue, ActionDetail.HiddenValue);
+            var actionDetailsString = actionDetails.ToString();
             using var writeLock = await _writeLock.LockAsync();
             var existingUserActivities = await _useractivitycontext.GetAllAsync();
-            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(user => user.Id) : 0;
+            var maxId = existingUserActivities.Any() ? existingUserActivities.Max(a => a.Id) : 0;
             var newUserActivityId = maxId + 1;
             var userActivity = new UserActivity
             {

@@ -99,10 +99,10 @@ namespace iDeal.Api.Data.Access
                 string fileContent = await Task.Run(ReadFileContent);
                 // A file holding the JSON literal null deserializes to null and is treated as
                 // empty.
-                IEnumerable<T>? items1 = JsonSerializer.Deserialize<IEnumerable<T>>(fileContent, _serializerOptions) ?? null;
+                IEnumerable<T>? storedItems = JsonSerializer.Deserialize<IEnumerable<T>>(fileContent, _serializerOptions) ?? null;
 
-                if (items1 is not null)
-                    items.AddRange(items1);
+                if (storedItems is not null)
+                    items.AddRange(storedItems);
                 else
                     _logger.Warning("GetAllAsync(): Deserialize file {FileName} returns null.", _fileName);
             }
@@ -284,7 +284,7 @@ namespace iDeal.Api.Data.Access
                 return false;
             }
 
-            var existingItems1 = new List<T>();
+            var allItems = new List<T>();
             Mutex? mtx = null;
 
             try
@@ -300,13 +300,13 @@ namespace iDeal.Api.Data.Access
                 IEnumerable<T>? existingItems = JsonSerializer.Deserialize<IEnumerable<T>>(fileContent, _serializerOptions);
 
                 if (existingItems is not null)
-                    existingItems1.AddRange(existingItems);
+                    allItems.AddRange(existingItems);
                 else
                     _logger.Warning("AppendAll(): Deserialize file {FileName} returns null.", _fileName);
 
-                existingItems1.AddRange(items);
+                allItems.AddRange(items);
 
-                string updatedJson = JsonSerializer.Serialize(existingItems1, _serializerOptions);
+                string updatedJson = JsonSerializer.Serialize(allItems, _serializerOptions);
                 File.WriteAllText(_fileName, updatedJson);
 
                 _logger.Information("AppendAll(): Items appended successfully to {FileName}.", _fileName);

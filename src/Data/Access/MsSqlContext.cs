@@ -132,9 +132,9 @@ namespace iDeal.Api.Data.Access
                         _logger.Debug("Query executed successfully for {EntityType} with Id: {Id}.", typeof(T).Name, id);
 
                         // Only the first row is read. Further rows with the same Id are ignored.
-                        bool naslov = await reader.ReadAsync();
+                        bool hasRow = await reader.ReadAsync();
 
-                        if (naslov)
+                        if (hasRow)
                         {
                             _logger.Debug("Record found for {EntityType} with Id: {Id}.", typeof(T).Name, id);
                             foreach (var prop in typeof(T).GetProperties())

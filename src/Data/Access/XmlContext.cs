@@ -454,10 +454,10 @@ public class XmlContext<T> : IDataContext<T> where T : class
             }
 
             var xdoc = XDocument.Load(_fileName);
-            var doc = xdoc.Descendants("Row").ToList();
+            var rows = xdoc.Descendants("Row").ToList();
 
             var itemUpdated = false;
-            foreach (var rowElement in doc)
+            foreach (var rowElement in rows)
             {
                 var currentElementValue = rowElement.Attribute(idPropInfo!.Name)?.Value;
                 // The id is compared as ordinal, case-sensitive text.
@@ -540,10 +540,10 @@ public class XmlContext<T> : IDataContext<T> where T : class
             var xdoc = XDocument.Load(_fileName);
             // ToList takes a snapshot, so rows can be removed while looping. Every matching row is
             // deleted, not just the first, and values are compared ordinally and case-sensitively.
-            var doc = xdoc.Descendants("Row").ToList();
+            var rows = xdoc.Descendants("Row").ToList();
 
             var itemFound = false;
-            foreach (var rowElement in doc)
+            foreach (var rowElement in rows)
             {
                 var currentElementValue = rowElement.Attribute(attributeName)?.Value;
                 if (string.IsNullOrEmpty(currentElementValue) || !currentElementValue.Equals(attributeValue))

@@ -16,7 +16,7 @@ namespace iDeal.Api.Services.Contracts
         Task<bool> UpdateEncryptedUser(User user);
         Task<bool> UpdateUser(User user);
         User DecryptUserData(User user);
-        User EncryptUserData(User user, string passPhrase);
+        User EncryptUserData(User user, string mixKey);
         User EncryptAes(User user);
         User DecryptAes(User user);
     }
