@@ -74,7 +74,7 @@ public class LdapUserValidation : IUserValidation
 
             connection.SessionOptions.SecureSocketLayer = false;
             connection.SessionOptions.ProtocolVersion = protocolVersion;
-            connection.AuthType = (AuthType)Enum.Parse(typeof(AuthType), authType, true);
+            connection.AuthType = Enum.Parse<AuthType>(authType, true);
             connection.Bind(credential);
 
             var searchRequest = new SearchRequest(ldapBaseDn,
@@ -111,7 +111,7 @@ public class LdapUserValidation : IUserValidation
             connection.SessionOptions.SecureSocketLayer = true;
             connection.SessionOptions.ProtocolVersion = protocolVersion;
             connection.SessionOptions.VerifyServerCertificate += VerifyServerCertificate;
-            connection.AuthType = (AuthType)Enum.Parse(typeof(AuthType), authType, true);
+            connection.AuthType = Enum.Parse<AuthType>(authType, true);
             connection.Bind(credential);
 
             var searchRequest = new SearchRequest(ldapBaseDn,

@@ -181,7 +181,7 @@ namespace iDeal.Api.Models
             userEntity.ActionDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
             var option = (AuthOptions)Convert.ToInt32(configuration["AuthOption"]);
-            if (option != default(AuthOptions))
+            if (option != AuthOptions.Internal)
             {
                 userEntity.Password = string.Empty;
             }

@@ -71,8 +71,7 @@ namespace iDeal.Api.Common.Utils
                                 writer.Write(text);
                             }
                         }
-                        string cipherText = Convert.ToBase64String(encryptStream.ToArray());
-                        return cipherText;
+                        return Convert.ToBase64String(encryptStream.ToArray());
                     }
                 }
             }

@@ -23,8 +23,7 @@ namespace iDeal.Api.Common.Utils
 
             string encryptedKey = data[1];
             string aesKey = Encoding.UTF8.GetString(new RsaEncryption(Serilog.Log.Logger, config).Decrypt(Convert.FromBase64String(encryptedKey))); //Decrypt key rsa
-            string decrypted = AesEncryption.Decrypt(data[0], aesKey); //Decrypt text by aes decrypted key
-            return decrypted;
+            return AesEncryption.Decrypt(data[0], aesKey); //Decrypt text by aes decrypted key
         }
     }
 }

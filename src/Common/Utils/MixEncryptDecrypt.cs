@@ -39,8 +39,7 @@ namespace iDeal.Api.Common.Utils
             byte[] decryptedKey = rsa.Decrypt(encryptedKeyByte); //Decrypt key rsa
             string aesKey = Encoding.UTF8.GetString(decryptedKey); //aes key in byteArray convert to string
 
-            string decrypted = AesEncryption.Decrypt(signature, aesKey); //Decrypt text by aes decrypted key
-            return decrypted;
+            return AesEncryption.Decrypt(signature, aesKey); //Decrypt text by aes decrypted key
 
 
         }

@@ -47,7 +47,7 @@ namespace iDeal.Api.Common.Utils
             {
                 string mutexId = GetMutexId(fileName);
 
-                var mutex = new Mutex(false, mutexId, out bool createdNew);
+                var mutex = new Mutex(false, mutexId, out _);
                 bool acquired = false;
                 try
                 {

@@ -97,8 +97,7 @@ namespace iDeal.Api.Common.Utils
                             HashAlgorithmName.SHA256,
                             _iteration);
             var encryptedPrivateKey = _rsa.ExportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), pbeParameters);
-            var privateKey = Convert.ToBase64String(encryptedPrivateKey);
-            return privateKey;
+            return Convert.ToBase64String(encryptedPrivateKey);
         }
 
         /// <summary>  
@@ -106,12 +105,12 @@ namespace iDeal.Api.Common.Utils
         /// </summary>  
         public void ImportEncryptedPrivateKey(byte[] encryptedKey)
         {
-            _rsa.ImportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), encryptedKey, out int bytesRead);
+            _rsa.ImportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), encryptedKey, out _);
         }
 
         public void ImportEncryptedPrivateKey(string encryptedKey)
         {
-            _rsa.ImportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), Convert.FromBase64String(encryptedKey), out int bytesRead);
+            _rsa.ImportEncryptedPkcs8PrivateKey(Encoding.UTF8.GetBytes(_rsaKeyPwd), Convert.FromBase64String(encryptedKey), out _);
         }
 
         /// <summary>  
@@ -127,7 +126,7 @@ namespace iDeal.Api.Common.Utils
         /// </summary>  
         public void ImportPublicKey(byte[] publicKey)
         {
-            _rsa.ImportRSAPublicKey(publicKey, out int bytesRead);
+            _rsa.ImportRSAPublicKey(publicKey, out _);
         }
     }
 }

@@ -40,8 +40,7 @@ namespace iDeal.Api.Common.Utils
                 Details = actionDetailsString,
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
 
         public async Task<bool> AddUserLog(User userEntity, string paramLoginId)
@@ -60,8 +59,7 @@ namespace iDeal.Api.Common.Utils
                 Details = actionDetailsString,
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
 
         public async Task<bool> DeleteUserLog(User user, string oldStatus, string Paramloginid)
@@ -81,8 +79,7 @@ namespace iDeal.Api.Common.Utils
                 Details = actionDetailsString,
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
 
         public async Task<bool> UpdateUserLog(User oldUser, User existingUser, string paramLoginId)
@@ -101,8 +98,7 @@ namespace iDeal.Api.Common.Utils
                 Details = actionDetailsString,
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
 
         public async Task<bool> UpdatePasswordLog(string decryptedPassword, string decryptedNewPassword, string loginId, User user)
@@ -123,8 +119,7 @@ namespace iDeal.Api.Common.Utils
                 Details = actionDetailsString,
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
 
         public async Task<bool> ForgotPasswordLog(string decryptedNewPassword, string loginId, User oldUser)
@@ -145,8 +140,7 @@ namespace iDeal.Api.Common.Utils
                 Details = actionDetailsString,
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
 
         public async Task<bool> UpdatePasswordNewLog(UpdatePasswordDto updatePasswordDto, string loginId, User user)
@@ -167,8 +161,7 @@ namespace iDeal.Api.Common.Utils
                 Details = actionDetailsString,
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
 
         public async Task<bool> AddResetRequestLog(string loginId)
@@ -186,8 +179,7 @@ namespace iDeal.Api.Common.Utils
                 Details = "AddResetRequest",
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
 
         public async Task<bool> ResetPasswordLog(string AdminloginId, string loginId, string randomPassword, User oldUser)
@@ -208,8 +200,7 @@ namespace iDeal.Api.Common.Utils
                 Details = actionDetailsString,
                 Extra1 = null
             };
-            var result = await _useractivitycontext.AppendAsync(userActivity);
-            return result;
+            return await _useractivitycontext.AppendAsync(userActivity);
         }
     }
 

@@ -51,56 +51,47 @@ namespace iDeal.Api.Data.Access
 
         public async Task<List<T>> GetAllAsync()
         {
-            List<T> items = await _context.GetAllAsync();
-            return items;
+            return await _context.GetAllAsync();
         }
 
         public async Task<T> GetByIdAsync(int id, string idName)
         {
-            T item = await _context.GetByIdAsync(id, idName);
-            return item;
+            return await _context.GetByIdAsync(id, idName);
         }
 
         public async Task<List<T>> GetByAttributeAsync(string name, string value)
         {
-            List<T> items = await _context.GetByAttributeAsync(name, value);
-            return items;
+            return await _context.GetByAttributeAsync(name, value);
         }
 
         public async Task<List<T>> GetByAttributesAsync(Dictionary<string, string> attributes)
         {
-            List<T> items = await _context.GetByAttributesAsync(attributes);
-            return items;
+            return await _context.GetByAttributesAsync(attributes);
         }
 
         public async Task<bool> AppendAsync(T item)
         {
-            bool result = await _context.AppendAsync(item);
-            return result;
+            return await _context.AppendAsync(item);
         }
 
         public async Task<bool> AppendAllAsync(IEnumerable<T> items)
         {
-            bool result = await _context.AppendAllAsync(items);
-            return result;
+            return await _context.AppendAllAsync(items);
         }
 
         public async Task<bool> WriteAllAsync(IEnumerable<T> items)
         {
-            bool result = await _context.WriteAllAsync(items);
-            return result;
+            return await _context.WriteAllAsync(items);
         }
 
         public async Task<bool> UpdateAsync(T item, string idName)
         {
-            bool result = await _context.UpdateAsync(item, idName);
-            return result;
+            return await _context.UpdateAsync(item, idName);
         }
 
         public async Task<bool> DeleteAsync(string attributeName, string attributeValue)
         {
-            bool result = await _context.DeleteAsync(attributeName, attributeValue);
-            return result;
+            return await _context.DeleteAsync(attributeName, attributeValue);
         }
     }
 }

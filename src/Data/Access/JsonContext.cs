@@ -99,7 +99,7 @@ namespace iDeal.Api.Data.Access
                 string fileContent = await Task.Run(ReadFileContent);
                 // A file holding the JSON literal null deserializes to null and is treated as
                 // empty.
-                IEnumerable<T>? storedItems = JsonSerializer.Deserialize<IEnumerable<T>>(fileContent, _serializerOptions) ?? null;
+                IEnumerable<T>? storedItems = JsonSerializer.Deserialize<IEnumerable<T>>(fileContent, _serializerOptions);
 
                 if (storedItems is not null)
                     items.AddRange(storedItems);
@@ -197,8 +197,7 @@ namespace iDeal.Api.Data.Access
         {
             try
             {
-                bool result = await Task.Run(() => Append(item));
-                return result;
+                return await Task.Run(() => Append(item));
             }
             catch (Exception ex)
             {
@@ -262,8 +261,7 @@ namespace iDeal.Api.Data.Access
         {
             try
             {
-                bool result = await Task.Run(() => AppendAll(items));
-                return result;
+                return await Task.Run(() => AppendAll(items));
             }
             catch (Exception ex)
             {
@@ -327,8 +325,7 @@ namespace iDeal.Api.Data.Access
         {
             try
             {
-                bool result = await Task.Run(() => WriteAll(items));
-                return result;
+                return await Task.Run(() => WriteAll(items));
             }
             catch (Exception ex)
             {
@@ -383,8 +380,7 @@ namespace iDeal.Api.Data.Access
         /// </summary>
         public async Task<bool> UpdateAsync(T item, string idName)
         {
-            bool result = await Task.Run(() => Update(item, idName));
-            return result;
+            return await Task.Run(() => Update(item, idName));
         }
 
         /// <summary>
@@ -415,7 +411,7 @@ namespace iDeal.Api.Data.Access
                 if (mtx is not null)
                 {
                     string filecontent = File.ReadAllText(_fileName);
-                    var items = JsonSerializer.Deserialize<IEnumerable<T>>(filecontent) ?? null;
+                    var items = JsonSerializer.Deserialize<IEnumerable<T>>(filecontent);
                     if (items is not null)
                     {
                         List<T> itemList = [.. items];
@@ -459,8 +455,7 @@ namespace iDeal.Api.Data.Access
         /// </summary>
         public async Task<bool> DeleteAsync(string attributeName, string attributeValue)
         {
-            bool result = await Task.Run(() => DeleteByAttribute(attributeName, attributeValue));
-            return result;
+            return await Task.Run(() => DeleteByAttribute(attributeName, attributeValue));
         }
 
         /// <summary>

@@ -225,8 +225,7 @@ public class XmlContext<T> : IDataContext<T> where T : class
     {
         try
         {
-            var result = await Task.Run(() => Append(item));
-            return result;
+            return await Task.Run(() => Append(item));
         }
         catch (Exception ex)
         {
@@ -292,8 +291,7 @@ public class XmlContext<T> : IDataContext<T> where T : class
     {
         try
         {
-            var result = await Task.Run(() => AppendAll(items));
-            return result;
+            return await Task.Run(() => AppendAll(items));
         }
         catch (Exception ex)
         {
@@ -357,8 +355,7 @@ public class XmlContext<T> : IDataContext<T> where T : class
     {
         try
         {
-            var result = await Task.Run(() => WriteAll(items));
-            return result;
+            return await Task.Run(() => WriteAll(items));
         }
         catch (Exception ex)
         {
@@ -416,8 +413,7 @@ public class XmlContext<T> : IDataContext<T> where T : class
 
     public async Task<bool> UpdateAsync(T item, string idName)
     {
-        var result = await Task.Run(() => Update(item, idName));
-        return result;
+        return await Task.Run(() => Update(item, idName));
     }
 
     /// <summary>
@@ -507,8 +503,7 @@ public class XmlContext<T> : IDataContext<T> where T : class
 
     public async Task<bool> DeleteAsync(string attributeName, string attributeValue)
     {
-        var result = await Task.Run(() => Delete(attributeName, attributeValue));
-        return result;
+        return await Task.Run(() => Delete(attributeName, attributeValue));
     }
 
     /// <summary>

@@ -37,7 +37,6 @@ namespace WebiDEAL.Controllers
         public async Task<IActionResult> GetAll()
         {
             _logger.Debug("Entering API: GetAll");
-            var user = HttpContext.User;
             _logger.Debug("Retrieved ");
             var result = await new DepartmentModel(_logger).GetAllDeptAsync(_configuration, _mapper);
             // The @ operator destructures the result, so every returned department is written into
@@ -51,7 +50,6 @@ namespace WebiDEAL.Controllers
         public async Task<IActionResult> GetById(int id)
         {
             _logger.Debug("Entering API: GetById - Parameters: Id = {Id}", id);
-            var user = HttpContext.User;
             _logger.Debug("Retrieved ");
             var result = await new DepartmentModel(_logger).GetDeptAsync(id, _configuration, _mapper);
             _logger.Debug("Exiting API: getById - Department: {@Department}", result);
